@@ -1,0 +1,195 @@
+using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.UI;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
+using WinRT;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+
+namespace PageBridge.Windows;
+
+public sealed partial class MainWindow : Window
+{
+    async Task ToggleBookmarkAsync()
+    {
+        if (selected is null) return;
+        var id = Text(selected, "id");
+        var number = Math.Max(0, (int)page.Value - 1);
+        var generation = selectionGeneration;
+        var existing = savedAnnotations.FirstOrDefault(a =>
+            Equals(a["kind"]?.AsValue().GetValue<string>() == "bookmark", true) &&
+            a["page"]?.GetValue<int>() == number &&
+            (a["regions"]?.AsArray().Count ?? 0) == 0 &&
+            !Equals((a["tags"]?.AsArray().Any(t => Equals(t?.GetValue<string>(), CloudTagManager.Tag)) ?? false), true));
+        var request = new JsonObject { ["document_id"] = id, ["source_sha256"] = annotationHash };
+        if (existing is not null) request["annotation_id"] = Text(existing, "id");
+        else request["annotation"] = new JsonObject
+        {
+            ["kind"] = "bookmark", ["page"] = number, ["regions"] = new JsonArray(), ["note"] = "", ["selected_text"] = ""
+        };
+        var before = savedAnnotations.Select(a => Text(a, "id")).ToHashSet();
+        var response = await backend.CallAsync(existing is null ? "save_annotation" : "delete_annotation", request);
+        if (generation != selectionGeneration || id != Text(selected, "id")) return;
+        RecordAnnotationStep(id, response, existing, existing is null
+            ? response?["annotations"]?.AsArray().LastOrDefault(a => !before.Contains(Text(a, "id")))
+            : null);
+        AcceptAnnotations(Text(response, "source_sha256"), response?["annotations"]?.AsArray() ?? new JsonArray());
+        await annotationsPanel.RefreshAsync();
+        status.Text = existing is null ? "已添加当前页书签" : "已移除当前页书签";
+    }
+
+    async Task<TranslationChoice?> TranslationOptionsAsync(
+        JsonNode? services, string name, TranslationChoice? initial)
+    {
+        var source = LanguageSelector(initial?.Source ?? Text(selected, "source_language"));
+        var target = LanguageSelector(initial?.Target ?? Text(selected, "target_language"));
+        var range = new ComboBox { Width = 175, HorizontalAlignment = HorizontalAlignment.Right };
+        range.Items.Add("全部页面"); range.Items.Add("指定页面");
+        range.SelectedIndex = initial?.Pages is null ? 0 : 1;
+        var pages = new TextBox { PlaceholderText = "例如 1-5, 8, 12-16", Width = 235, Text = initial?.Pages ?? "" };
+        var content = new StackPanel
+        {
+            Width = 440, Spacing = 18,
+            Children =
+            {
+                new TextBlock { Text = name, FontSize = 13, Opacity = .65, TextTrimming = TextTrimming.CharacterEllipsis },
+                LabeledControl("源语言", source), LabeledControl("目标语言", target),
+                LabeledControl("翻译范围", range)
+            }
+        };
+        var pageRow = LabeledControl("页码", pages); pageRow.Visibility = range.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        content.Children.Add(pageRow); range.SelectionChanged += (_, _) =>
+            pageRow.Visibility = range.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        draftPages = selected?["reading_pages"]?.AsArray().Select(n => n?.GetValue<int>() ?? 0).ToHashSet() ?? new HashSet<int>();
+        var append = new CheckBox
+        {
+            Content = $"追加到现有阅读稿（保留已译的 {draftPages.Count} 页）",
+            IsChecked = initial?.Append ?? true, FontSize = 13
+        };
+        var appendRow = new StackPanel { Children = { append } };
+        bool draftTables = selected?["reading_translate_tables"]?.GetValue<bool>() ?? true;
+        chosenTables = initial?.TranslateTables ?? true;
+        var tables = new CheckBox { Content = "自动翻译表格", IsChecked = chosenTables, FontSize = 13 };
+        tables.Click += async (_, _) =>
+        {
+            var previous = chosenTables; chosenTables = tables.IsChecked == true;
+            if (!chosenTables) return;
+            var dialog = new ContentDialog
+            {
+                XamlRoot = root.XamlRoot, Title = "自动翻译表格？",
+                Content = new TextBlock
+                {
+                    Text = "表格会发送给所配置的翻译服务。这可能增加 API 费用并超出供应商速率限制。",
+                    TextWrapping = TextWrapping.Wrap
+                },
+                PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
+            };
+            if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) chosenTables = previous;
+        };
+        content.Children.Add(appendRow); content.Children.Add(tables);
+        range.SelectionChanged += TableDefault;
+        append.Click += async (_, _) =>
+        {
+            if (append.IsChecked != true) return;
+            append.IsChecked = false;
+            var dialog = new ContentDialog
+            {
+                XamlRoot = root.XamlRoot, Title = "替换已译页面？",
+                Content = new TextBlock
+                {
+                    Text = "全新译文会替换选中页面已保存的阅读译文。原始 PDF 保持不变。",
+                    TextWrapping = TextWrapping.Wrap
+                },
+                PrimaryButtonText = "替换", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
+            };
+            append.IsChecked = await ShowDialogAsync(dialog) == ContentDialogResult.Primary;
+        };
+
+        Microsoft.UI.Xaml.Controls.Flyout flyout = null!;
+        var all = await backend.CallAsync("glossaries");
+        glossaries = all?["glossaries"]?.AsArray().OfType<JsonObject>().ToList()
+            ?? new List<JsonObject>();
+        chosenIds = (initial?.GlossaryIds?.ToList()
+            ?? ((selected?["glossary_ids"] as JsonArray)?.Select(n => n?.GetValue<string>() ?? "")
+                ?? (all?["last_used"]?.AsArray().Select(n => n?.GetValue<string>() ?? "")
+                ?? Enumerable.Empty<string>()))).ToList();
+        glossaryButton = new DropDownButton { Width = 235, HorizontalContentAlignment = HorizontalAlignment.Left };
+        glossaryList = new StackPanel { Spacing = 2, Padding = new Thickness(4) };
+        flyout = new Microsoft.UI.Xaml.Controls.Flyout
+        {
+            Content = new ScrollViewer { Content = glossaryList, MaxHeight = 360, Width = 300 }
+        };
+        glossaryButton.Flyout = flyout;
+        glossaryNote = new TextBlock { FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap };
+        source.SelectionChanged += (_, _) => RefreshGlossaryOptions();
+        target.SelectionChanged += (_, _) => RefreshGlossaryOptions();
+        RefreshGlossaryOptions();
+        RenderGlossaryOptions();
+        var manage = new HyperlinkButton { Content = "管理…", Padding = new Thickness(6, 2, 6, 2) };
+        content.Children.Add(LabeledControl("术语表", Row(glossaryButton, manage)));
+        content.Children.Add(glossaryNote);
+        var profile = services?["profiles"]?.AsArray().FirstOrDefault(p => string.Equals(Text(p, "translation_service_id"), Text(selected, "translation_service_id"), StringComparison.OrdinalIgnoreCase));
+        var panel = new StackPanel
+        {
+            Spacing = 9,
+            Children =
+            {
+                Row(ReaderIcons.Make("globe", 16), new TextBlock { Text = "翻译服务", FontWeight = FontWeights.SemiBold, FontSize = 13 }),
+                new TextBlock { Text = Text(profile, "name"), FontSize = 13 },
+                new TextBlock { Text = Text(profile, "model"), FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap },
+                new TextBlock { Text = "PDF 在本机处理。使用在线 API 时，待翻译文本会发送至所选服务；本机服务需在本机运行。", FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap }
+            }
+        };
+        content.Children.Add(new Border { Child = panel, Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
+            Background = Dark ? Brush(45, 45, 45) : Brush(238, 238, 238) });
+        error = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.OrangeRed) };
+        content.Children.Add(error);
+        content.Children.Add(new TextBlock { Text = "阅读稿保留原 PDF，表格和公式可回看原文。首次使用会下载本地识别组件，请预留约 4 GB 磁盘空间；未译段落可单独重试，完成后可导出译文 PDF 或双语 PDF。", FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap });
+        dialog = new ContentDialog
+        {
+            XamlRoot = root.XamlRoot, Title = "翻译 PDF", Content = content,
+            PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
+        };
+        dialog.Resources["ContentDialogMaxWidth"] = 520d;
+        dialog.PrimaryButtonClick += (_, args) =>
+        {
+            bool invalid = range.SelectedIndex == 1 && ReaderController.ValidRanges(pages.Text.Trim()) == null;
+            error.Text = invalid ? "页码必须使用 1-5, 8, 12-16 这样的递增且不重叠范围。" : "";
+            args.Cancel = invalid;
+        };
+        managing = false;
+        manage.Click += (_, _) =>
+        {
+            managing = true;
+            dialog.Hide();
+        };
+        var result = await ShowDialogAsync(dialog);
+        if (managing)
+        {
+            var stored = CurrentOptions();
+            await GlossaryManagerAsync(stored.GlossaryIds?.FirstOrDefault());
+            return await TranslationDialogAsync(name, services, stored);
+        }
+        return result == ContentDialogResult.Primary ? CurrentOptions() : null;
+    }
+
+    async Task<ComboBox?> ServiceSelectorAsync(string? preferred)
+    {
+        var services = await backend.CallAsync("services");
+        var profiles = services?["profiles"]?.AsArray().OfType<JsonObject>().ToList() ?? new();
+        if (profiles.Count == 0) return null;
+        var combo = new ComboBox { Width = 385 };
+        foreach (var profile in profiles)
+        {
+            combo.Items.Add($"{Text(profile, "name")}（{Text(profile, "model")}）");
+            if (((combo.Items[^1] as string)?.Contains(preferred ?? "", StringComparison.Ordinal) ?? false)
+                || Equals(Text(profile, "translation_service_id"), preferred) || combo.Items.Count == 1)
+                combo.SelectedIndex = combo.Items.Count - 1;
+        }
+        return combo;
+    }
+}
