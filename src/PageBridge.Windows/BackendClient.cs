@@ -42,7 +42,8 @@ public sealed partial class BackendClient : IDisposable
     public async Task<JsonNode?> CallAsync(
         string action,
         JsonObject? args = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        Func<JsonObject, Task>? onEvent = null)
     {
         // Compact document actions share the persistent local session so save, history and init do
         // not pay a process start per call.
@@ -65,10 +66,13 @@ public sealed partial class BackendClient : IDisposable
             case "reveal_path":
                 return await CallLocalAsync(action, args, cancellationToken).ConfigureAwait(false);
         }
+        // Only long jobs keep dedicated workers; every other UI action is compact.
+        if (action is not ("translate" or "export_reading" or "suggest_terms" or "glossary_suggest_terms" or "ask" or "literature_open"))
+            return await CallLocalAsync(action, args, cancellationToken).ConfigureAwait(false);
 
         JsonObject request = new() { ["action"] = action, ["dataRoot"] = DataRoot };
         if (args is not null) foreach (var pair in args) request[pair.Key] = pair.Value?.DeepClone();
-        return await RunJobAsync(request, action == "ask" ? "问答" : "本地操作", _ => Task.CompletedTask, cancellationToken).ConfigureAwait(false);
+        return await RunJobAsync(request, action == "ask" ? "问答" : "本地操作", onEvent ?? (_ => Task.CompletedTask), cancellationToken).ConfigureAwait(false);
     }
 
     public void Dispose()
@@ -80,7 +84,8 @@ public sealed partial class BackendClient : IDisposable
 
     async Task<JsonNode?> CallLocalAsync(string action, JsonObject? args, CancellationToken cancellationToken)
     {
-        if (!await localRpcGate.WaitAsync(0, cancellationToken).ConfigureAwait(false))
+        // Overlapping reader calls (render pump, text layer, reading saves) wait their turn.
+        if (!await localRpcGate.WaitAsync(TimeSpan.FromMinutes(2), cancellationToken).ConfigureAwait(false))
         {
             throw new BackendException("本地正文操作正忙，请稍后再试。");
         }
@@ -437,6 +442,28 @@ public sealed partial class BackendClient : IDisposable
                 return Utf8.GetString(line.GetBuffer(), 0, (int)line.Length).TrimEnd('\r');
             }
         }
+    }
+
+    static Process StartBridge()
+    {
+        var (interpreter, script) = LocateRuntime();
+        ProcessStartInfo start = new(interpreter)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Path.GetDirectoryName(script)!,
+            StandardInputEncoding = Utf8,
+            StandardOutputEncoding = Utf8,
+            StandardErrorEncoding = Utf8
+        };
+        start.ArgumentList.Add(script);
+        start.Environment["PYTHONUTF8"] = "1";
+        start.Environment["PYTHONIOENCODING"] = "utf-8";
+        try { return Process.Start(start) ?? throw new BackendException("无法启动本地引擎。"); }
+        catch (Win32Exception) { throw new BackendException("无法启动本地引擎，请确认引擎已完整安装。"); }
     }
 
     static (string InterpreterPath, string ProtocolScriptPath) LocateRuntime()

@@ -42,45 +42,51 @@ public sealed partial class MainWindow : Window
         status.Text = existing is null ? "已添加当前页书签" : "已移除当前页书签";
     }
 
-    async Task<TranslationChoice?> TranslationOptionsAsync(
+    Task<TranslationChoice?> TranslationDialogAsync(string name, JsonNode? services, TranslationChoice? initial = null)
+        => new TranslationOptions { owner = this, services = services! }.TranslationOptionsAsync(services, name, initial);
+
+    // The dialog's state and logic live in TranslationOptions (its other members are in pagebridge/app/...).
+    private sealed partial class TranslationOptions
+    {
+    internal async Task<TranslationChoice?> TranslationOptionsAsync(
         JsonNode? services, string name, TranslationChoice? initial)
     {
-        var source = LanguageSelector(initial?.Source ?? Text(selected, "source_language"));
-        var target = LanguageSelector(initial?.Target ?? Text(selected, "target_language"));
-        var range = new ComboBox { Width = 175, HorizontalAlignment = HorizontalAlignment.Right };
+        source = LanguageCombo(initial?.Source ?? Text(owner.selected, "source_language"));
+        target = LanguageCombo(initial?.Target ?? Text(owner.selected, "target_language"));
+        range = new ComboBox { Width = 175, HorizontalAlignment = HorizontalAlignment.Right };
         range.Items.Add("全部页面"); range.Items.Add("指定页面");
         range.SelectedIndex = initial?.Pages is null ? 0 : 1;
-        var pages = new TextBox { PlaceholderText = "例如 1-5, 8, 12-16", Width = 235, Text = initial?.Pages ?? "" };
+        pages = new TextBox { PlaceholderText = "例如 1-5, 8, 12-16", Width = 235, Text = initial?.Pages ?? "" };
         var content = new StackPanel
         {
             Width = 440, Spacing = 18,
             Children =
             {
                 new TextBlock { Text = name, FontSize = 13, Opacity = .65, TextTrimming = TextTrimming.CharacterEllipsis },
-                LabeledControl("源语言", source), LabeledControl("目标语言", target),
-                LabeledControl("翻译范围", range)
+                Labeled("源语言", source), Labeled("目标语言", target),
+                Labeled("翻译范围", range)
             }
         };
-        var pageRow = LabeledControl("页码", pages); pageRow.Visibility = range.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        pageRow = Labeled("页码", pages); pageRow.Visibility = range.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
         content.Children.Add(pageRow); range.SelectionChanged += (_, _) =>
             pageRow.Visibility = range.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
-        draftPages = selected?["reading_pages"]?.AsArray().Select(n => n?.GetValue<int>() ?? 0).ToHashSet() ?? new HashSet<int>();
-        var append = new CheckBox
+        draftPages = owner.selected?["reading_pages"]?.AsArray().Select(n => n?.GetValue<int>() ?? 0).ToHashSet() ?? new HashSet<int>();
+        append = new CheckBox
         {
             Content = $"追加到现有阅读稿（保留已译的 {draftPages.Count} 页）",
             IsChecked = initial?.Append ?? true, FontSize = 13
         };
-        var appendRow = new StackPanel { Children = { append } };
-        bool draftTables = selected?["reading_translate_tables"]?.GetValue<bool>() ?? true;
+        appendRow = new StackPanel { Children = { append } };
+        draftTables = owner.selected?["reading_translate_tables"]?.GetValue<bool>() ?? true;
         chosenTables = initial?.TranslateTables ?? true;
-        var tables = new CheckBox { Content = "自动翻译表格", IsChecked = chosenTables, FontSize = 13 };
+        tables = new CheckBox { Content = "自动翻译表格", IsChecked = chosenTables, FontSize = 13 };
         tables.Click += async (_, _) =>
         {
             var previous = chosenTables; chosenTables = tables.IsChecked == true;
             if (!chosenTables) return;
             var dialog = new ContentDialog
             {
-                XamlRoot = root.XamlRoot, Title = "自动翻译表格？",
+                XamlRoot = owner.root.XamlRoot, Title = "自动翻译表格？",
                 Content = new TextBlock
                 {
                     Text = "表格会发送给所配置的翻译服务。这可能增加 API 费用并超出供应商速率限制。",
@@ -88,17 +94,17 @@ public sealed partial class MainWindow : Window
                 },
                 PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
             };
-            if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) chosenTables = previous;
+            if (await owner.ShowDialogAsync(dialog) != ContentDialogResult.Primary) chosenTables = previous;
         };
         content.Children.Add(appendRow); content.Children.Add(tables);
-        range.SelectionChanged += TableDefault;
+        range.SelectionChanged += RangeChanged;
         append.Click += async (_, _) =>
         {
-            if (append.IsChecked != true) return;
-            append.IsChecked = false;
+            if (append.IsChecked != false) { UpdateAppend(); return; }
+            append.IsChecked = true;
             var dialog = new ContentDialog
             {
-                XamlRoot = root.XamlRoot, Title = "替换已译页面？",
+                XamlRoot = owner.root.XamlRoot, Title = "替换已译页面？",
                 Content = new TextBlock
                 {
                     Text = "全新译文会替换选中页面已保存的阅读译文。原始 PDF 保持不变。",
@@ -106,15 +112,16 @@ public sealed partial class MainWindow : Window
                 },
                 PrimaryButtonText = "替换", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
             };
-            append.IsChecked = await ShowDialogAsync(dialog) == ContentDialogResult.Primary;
+            append.IsChecked = await owner.ShowDialogAsync(dialog) != ContentDialogResult.Primary;
+            UpdateAppend();
         };
 
         Microsoft.UI.Xaml.Controls.Flyout flyout = null!;
-        var all = await backend.CallAsync("glossaries");
-        glossaries = all?["glossaries"]?.AsArray().OfType<JsonObject>().ToList()
+        var all = await owner.backend.CallAsync("glossaries");
+        this.all = all?["glossaries"]?.AsArray().OfType<JsonObject>().ToList()
             ?? new List<JsonObject>();
         chosenIds = (initial?.GlossaryIds?.ToList()
-            ?? ((selected?["glossary_ids"] as JsonArray)?.Select(n => n?.GetValue<string>() ?? "")
+            ?? ((owner.selected?["glossary_ids"] as JsonArray)?.Select(n => n?.GetValue<string>() ?? "")
                 ?? (all?["last_used"]?.AsArray().Select(n => n?.GetValue<string>() ?? "")
                 ?? Enumerable.Empty<string>()))).ToList();
         glossaryButton = new DropDownButton { Width = 235, HorizontalContentAlignment = HorizontalAlignment.Left };
@@ -125,14 +132,15 @@ public sealed partial class MainWindow : Window
         };
         glossaryButton.Flyout = flyout;
         glossaryNote = new TextBlock { FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap };
-        source.SelectionChanged += (_, _) => RefreshGlossaryOptions();
-        target.SelectionChanged += (_, _) => RefreshGlossaryOptions();
-        RefreshGlossaryOptions();
-        RenderGlossaryOptions();
+        source.SelectionChanged += (_, _) => RenderGlossaries();
+        target.SelectionChanged += (_, _) => RenderGlossaries();
+        RenderGlossaries();
+        UpdateGlossaryButton();
+        UpdateAppend();
         var manage = new HyperlinkButton { Content = "管理…", Padding = new Thickness(6, 2, 6, 2) };
-        content.Children.Add(LabeledControl("术语表", Row(glossaryButton, manage)));
+        content.Children.Add(Labeled("术语表", Row(glossaryButton, manage)));
         content.Children.Add(glossaryNote);
-        var profile = services?["profiles"]?.AsArray().FirstOrDefault(p => string.Equals(Text(p, "translation_service_id"), Text(selected, "translation_service_id"), StringComparison.OrdinalIgnoreCase));
+        var profile = services?["profiles"]?.AsArray().FirstOrDefault(p => IsActiveService(p!));
         var panel = new StackPanel
         {
             Spacing = 9,
@@ -145,13 +153,13 @@ public sealed partial class MainWindow : Window
             }
         };
         content.Children.Add(new Border { Child = panel, Padding = new Thickness(14), CornerRadius = new CornerRadius(10),
-            Background = Dark ? Brush(45, 45, 45) : Brush(238, 238, 238) });
+            Background = owner.Dark ? Brush(45, 45, 45) : Brush(238, 238, 238) });
         error = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.OrangeRed) };
         content.Children.Add(error);
         content.Children.Add(new TextBlock { Text = "阅读稿保留原 PDF，表格和公式可回看原文。首次使用会下载本地识别组件，请预留约 4 GB 磁盘空间；未译段落可单独重试，完成后可导出译文 PDF 或双语 PDF。", FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap });
         dialog = new ContentDialog
         {
-            XamlRoot = root.XamlRoot, Title = "翻译 PDF", Content = content,
+            XamlRoot = owner.root.XamlRoot, Title = "翻译 PDF", Content = content,
             PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
         };
         dialog.Resources["ContentDialogMaxWidth"] = 520d;
@@ -160,6 +168,7 @@ public sealed partial class MainWindow : Window
             bool invalid = range.SelectedIndex == 1 && ReaderController.ValidRanges(pages.Text.Trim()) == null;
             error.Text = invalid ? "页码必须使用 1-5, 8, 12-16 这样的递增且不重叠范围。" : "";
             args.Cancel = invalid;
+            if (!invalid) ValidatePrimary(dialog, args);
         };
         managing = false;
         manage.Click += (_, _) =>
@@ -167,14 +176,15 @@ public sealed partial class MainWindow : Window
             managing = true;
             dialog.Hide();
         };
-        var result = await ShowDialogAsync(dialog);
+        var result = await owner.ShowDialogAsync(dialog);
         if (managing)
         {
-            var stored = CurrentOptions();
-            await GlossaryManagerAsync(stored.GlossaryIds?.FirstOrDefault());
-            return await TranslationDialogAsync(name, services, stored);
+            var stored = Choice();
+            await owner.GlossaryManagerAsync(stored.GlossaryIds?.FirstOrDefault());
+            return await owner.TranslationDialogAsync(name, services, stored);
         }
-        return result == ContentDialogResult.Primary ? CurrentOptions() : null;
+        return result == ContentDialogResult.Primary ? Choice() : null;
+    }
     }
 
     async Task<ComboBox?> ServiceSelectorAsync(string? preferred)

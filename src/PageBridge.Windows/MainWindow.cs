@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Windows.Storage.Pickers;
-using PageBridge.Windows.Controls;
 
 namespace PageBridge.Windows;
 
@@ -59,7 +58,7 @@ public sealed partial class MainWindow : Window
         await ImportPathsAsync(files.Select((PickFileResult file) => file.Path));
     }
 
-    private async Task<string> PickSavePathAsync(string name, string extension, string kind)
+    private async Task<string?> PickSavePathAsync(string name, string kind, string extension)
     {
         PickFileResult file = await new FileSavePicker(AppWindow.Id)
         {
@@ -92,11 +91,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class GlossaryEditor
+    private sealed partial class GlossaryLibrary
     {
         public async Task<bool> SaveAsync()
         {
-            if (loadedId == null || loadedBuiltin || nameBox.Text == loadedName && textBox.Text == loadedText && MainWindow.od(sourcePicker) == loadedSource && MainWindow.od(targetPicker) == loadedTarget)
+            if (loadedId == null || loadedBuiltin || nameBox.Text == loadedName && textBox.Text == loadedText && MainWindow.PickerValue(sourcePicker) == loadedSource && MainWindow.PickerValue(targetPicker) == loadedTarget)
             {
                 return true;
             }
@@ -107,14 +106,14 @@ public sealed partial class MainWindow : Window
                     ["glossary_id"] = loadedId,
                     ["name"] = nameBox.Text,
                     ["text"] = MainWindow.GlossaryText(textBox.Text),
-                    ["source_language"] = MainWindow.od(sourcePicker),
-                    ["target_language"] = MainWindow.od(targetPicker)
+                    ["source_language"] = MainWindow.PickerValue(sourcePicker),
+                    ["target_language"] = MainWindow.PickerValue(targetPicker)
                 });
                 nameBox.Text = MainWindow.Text(result, "name");
                 loadedName = nameBox.Text;
                 loadedText = textBox.Text;
-                loadedSource = MainWindow.od(sourcePicker);
-                loadedTarget = MainWindow.od(targetPicker);
+                loadedSource = MainWindow.PickerValue(sourcePicker);
+                loadedTarget = MainWindow.PickerValue(targetPicker);
                 if (list.SelectedItem is ListViewItem { Content: StackPanel content } && content.Children[0] is TextBlock textBlock)
                 {
                     textBlock.Text = loadedName;
@@ -123,7 +122,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception e)
             {
-                apl(e);
+                Failure(e);
                 return false;
             }
         }
@@ -161,7 +160,7 @@ public sealed partial class MainWindow : Window
             ListViewItem listViewItem = list.Items.OfType<ListViewItem>().FirstOrDefault(i => (string)i.Tag == selectId) ?? list.Items.OfType<ListViewItem>().FirstOrDefault();
             list.SelectedItem = listViewItem;
             suppress = false;
-            await apo(listViewItem?.Tag as string);
+            await LoadAsync(listViewItem?.Tag as string);
         }
     }
 }

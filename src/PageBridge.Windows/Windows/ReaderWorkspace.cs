@@ -8,6 +8,8 @@ using Microsoft.UI.Xaml.Automation;
 
 using Microsoft.UI.Xaml.Controls;
 
+using Microsoft.UI.Xaml.Controls.Primitives;
+
 using Microsoft.UI.Xaml.Input;
 
 using Microsoft.UI.Xaml.Media;

@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetAutomationId(notes, "UpdateReleaseNotes");
         JsonNode snapshot = null; var state = "checking"; bool requestPending = false, cancelPending = false; var installRequested = false;
         string commandError = null;
-        Task<JsonNode> pollTask = null;
+        Task? pollTask = null;
         async Task Refresh()
         {
             var visible = state is "available" or "downloading" or "downloaded" or "failed" or "cancelled";
@@ -273,11 +273,11 @@ public sealed partial class MainWindow : Window
     {
         if (Application.Current is App app) app.RecordUpdateCheck(state);
     }
-    private async void SelectedPageTranslate(object _, RoutedEventArgs __) => await Attempt(() => RunTranslationAsync());
+    private async void SelectedPageTranslate(object _, RoutedEventArgs __) => await Attempt(() => RunTranslationAsync(null));
     private void Pane(ContinuousPdfPane pages) => ActivateOriginal();
     private void RenderFailure(string message) => status.Text = "预览加载失败：" + message;
     private void PanesSynchronized(object _, RoutedEventArgs __) { SynchronizeReaders(); UpdatePDFPaneLabels(); }
-    private void Closed(object _, WindowEventArgs __) { windowClosed = true; updatesPolling?.Cancel(); documentSearchCancellation?.Cancel(); readingTimer?.Stop(); assistantPanel.Dispose(); annotationsPanel.Dispose(); originalPages.Clear(); structuredReading.Clear(); backend.Dispose(); }
+    private void WindowClosed(object _, WindowEventArgs __) { windowClosed = true; updatesPolling?.Cancel(); documentSearchCancellation?.Cancel(); readingTimer?.Stop(); assistantPanel.Dispose(); annotationsPanel.Dispose(); originalPages.Clear(); structuredReading.Clear(); backend.Dispose(); }
     private async void Closing(AppWindow _, AppWindowClosingEventArgs e)
     {
         if (allowClose) return;

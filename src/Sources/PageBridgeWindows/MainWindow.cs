@@ -193,7 +193,7 @@
           Grid.SetColumn(close, 1); header.Children.Add(close);
           readingInspector.Children.Add(header);
           Grid.SetRow(inspectorContent, 1); readingInspector.Children.Add(inspectorContent);
-          annotationsPanel = new AnnotationsPanel(backend, ShowDialogAsync, NavigateReading, markup => AddMarkupAsync(markup), AddNoteAsync, ToggleBookmarkAsync, ExportAnnotationsAsync);
+          annotationsPanel = new AnnotationsPanel(backend, ShowDialogAsync, NavigateReading, markup => AddAnnotationAsync(markup), AddNoteAsync, ToggleBookmarkAsync, ExportAnnotationsAsync);
           annotationsPanel.AnnotationsChanged += AcceptAnnotations;
           annotationsPanel.StepCompleted += annotationHistory.Record;
           assistantPanel = new AssistantPanel(backend, NavigateReading, () => Math.Max(0, (int)page.Value - 1), () => originalPages.Selection?.Text ?? "", SaveNoteAsync, ShowDialogAsync, () => originalPages.Selection?.Page ?? Math.Max(0, (int)page.Value - 1));
@@ -204,9 +204,9 @@
           {
               ActivateOriginal();
               if (action == "assistant") { await ShowInspectorAsync("assistant"); assistantPanel.UseSelectionContext(); }
-              else if (action == "glossary") await AddTermDialogAsync(originalPages.Selection?.Text.Trim() ?? "");
+              else if (action == "glossary") await AddTermDialogAsync(originalPages.Selection?.Text.Trim() ?? "", "");
               else if (action == "note") await AddNoteAsync();
-              else await AddMarkupAsync(action);
+              else await AddAnnotationAsync(action);
           });
           originalPages.AnnotationInvoked += async (_, id) => await Attempt(async () => { ActivateOriginal(); await ShowInspectorAsync("notes"); await annotationsPanel.EditAnnotationAsync(id); });
           originalPages.AnnotationDeleteRequested += async (_, id) => await Attempt(async () => { ActivateOriginal(); if (await annotationsPanel.DeleteAnnotationAsync(id)) status.Text = "批注已删除"; });

@@ -36,7 +36,7 @@ sealed class StructuredReadingPane {
 
     internal StructuredReadingPane(BackendClient backend) {
         this.backend = backend;
-        pages = new ContinuousPdfPane(backend, publishStateChanges: false);
+        pages = new ContinuousPdfPane(backend, allowSelection: false);
         View.Children.Add(pages.Scroll);
         AutomationProperties.SetName(pages.Scroll, "保持原页版式的译文");
         AutomationProperties.SetAutomationId(pages.Scroll, "StructuredReading");

@@ -18,6 +18,7 @@ using global::Windows.Storage;
 using global::Windows.UI;
 using global::Windows.Storage.Streams;
 using Windows.Foundation;
+using Path = System.IO.Path;
 
 namespace PageBridge.Windows;
 
@@ -224,7 +225,7 @@ public sealed partial class MainWindow : Window
             var profiles=await backend.CallAsync("profiles");var serviceId=Text(profiles,"active_id");
             if(serviceId==""){await SettingsAsync();return;}
             var docId=Text(selected,"id");var docName=Text(selected,"name");
-            var choice=retryBlockId is null&&retryTerms is null?await TranslationDialogAsync(docName,profiles):new TranslationChoice(Text(selected,"source_language"),Text(selected,"target_language"));if(choice is null)return;
+            var choice=retryBlockId is null&&retryTerms is null?await TranslationDialogAsync(docName,profiles):new TranslationChoice(Text(selected,"source_language"),Text(selected,"target_language"),null);if(choice is null)return;
         using var cancellation = new CancellationTokenSource();
         translationCancellation = cancellation;
         translationPreparing = false;

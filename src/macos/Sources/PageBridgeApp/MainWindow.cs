@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
         content.Children.Add(new Viewbox { Width = 60, Height = 60, Child = ReaderIcons.Make("search", 60), HorizontalAlignment = HorizontalAlignment.Center });
         content.Children.Add(new TextBlock { Text = "把 PDF 带到这里", FontSize = 25, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center });
         content.Children.Add(new TextBlock { Text = "拖入文档，或从电脑选择 PDF。\n保留原文阅读，翻译完成后并排对照。", FontSize = 14, Opacity = 0.65, TextAlignment = TextAlignment.Center, LineHeight = 24 });
-        var button = ActionButton("＋  选择 PDF…", ImportAsync); button.Background = Blue; button.Foreground = new SolidColorBrush(Colors.White); button.HorizontalAlignment = HorizontalAlignment.Center; button.Padding = new Thickness(18, 8, 18, 8);
+        var button = ActionButton("＋  选择 PDF…", ImportPdfAsync); button.Background = Blue; button.Foreground = new SolidColorBrush(Colors.White); button.HorizontalAlignment = HorizontalAlignment.Center; button.Padding = new Thickness(18, 8, 18, 8);
         content.Children.Add(button);
         var demos = Tool("books", "先打开一份示例 PDF", "示例 PDF", DemosAsync); demos.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(demos);
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
         navigationRows.Children.Clear();
         folderRows.Children.Clear();
         foreach (var item in LibraryFilters)
-            navigationRows.Children.Add(FilterButton(item.name, item.key, item.icon));
+            navigationRows.Children.Add(FilterButton(item.Title, item.Value, item.Glyph));
         foreach (var folder in folders)
         {
             var row = FilterButton(Text(folder, "name"), Text(folder, "id"), "folder");
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
 
     private string? FilterName(string key)
     {
-        return LibraryFilters.FirstOrDefault(item => item.key == key).name
+        return LibraryFilters.FirstOrDefault(item => item.Value == key).Title
             ?? folders.Where(folder => Text(folder, "id") == key).Select(folder => Text(folder, "name")).FirstOrDefault();
     }
 
@@ -246,24 +246,24 @@ public sealed partial class MainWindow : Window
         var id = Text(doc, "id");
         if (Flag(doc, "trashed"))
         {
-            menu.Items.Add(MenuItem("恢复文档", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = false }); RefreshList(); }));
+            menu.Items.Add(MenuItem("恢复文档", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = false }); await ReloadAsync(); }));
         }
         else
         {
-            menu.Items.Add(MenuItem(Flag(doc, "favorite") ? "取消收藏" : "加入收藏", async () => { await backend.CallAsync("setDocumentFavorite", new JsonObject { ["id"] = id, ["favorite"] = !Flag(doc, "favorite") }); RefreshList(); ApplySelectedMetadata(); }));
+            menu.Items.Add(MenuItem(Flag(doc, "favorite") ? "取消收藏" : "加入收藏", async () => { await backend.CallAsync("setDocumentFavorite", new JsonObject { ["id"] = id, ["favorite"] = !Flag(doc, "favorite") }); await ReloadAsync(); ApplySelectedMetadata(); }));
             menu.Items.Add(MenuItem("重命名…", () => RenameDocumentAsync(id, Text(doc, "name"))));
             var move = new MenuFlyoutSubItem { Text = "移到文件夹" };
-            move.Items.Add(MenuItem("未分类", async () => { await backend.CallAsync("setDocumentFolder", new JsonObject { ["id"] = id, ["folder_id"] = null }); RefreshList(); ApplySelectedMetadata(); }));
+            move.Items.Add(MenuItem("未分类", async () => { await backend.CallAsync("setDocumentFolder", new JsonObject { ["id"] = id, ["folder_id"] = null }); await ReloadAsync(); ApplySelectedMetadata(); }));
             foreach (var folder in folders)
             {
                 var folderID = Text(folder, "id");
-                move.Items.Add(MenuItem(Text(folder, "name"), async () => { await backend.CallAsync("setDocumentFolder", new JsonObject { ["id"] = id, ["folder_id"] = folderID }); RefreshList(); ApplySelectedMetadata(); }));
+                move.Items.Add(MenuItem(Text(folder, "name"), async () => { await backend.CallAsync("setDocumentFolder", new JsonObject { ["id"] = id, ["folder_id"] = folderID }); await ReloadAsync(); ApplySelectedMetadata(); }));
             }
             menu.Items.Add(move);
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("移入回收站", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = true }); if (selected?["id"]?.ToString() == id) selected = null; RefreshList(); RefreshNavigation(); await Attempt(LoadModelsAsync); }));
+            menu.Items.Add(MenuItem("移入回收站", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = true }); if (selected?["id"]?.ToString() == id) selected = null; RefreshList(); RefreshNavigation(); await Attempt(() => ReloadAsync()); }));
         }
-        menu.Items.Add(MenuItem("在资源管理器中显示", async () => { var path = Text(doc, "input_path"); var directory = Path.GetDirectoryName(path); if (!string.IsNullOrEmpty(directory)) Process.Start(new ProcessStartInfo { FileName = directory, UseShellExecute = true }); await Task.CompletedTask; }));
+        menu.Items.Add(MenuItem("在资源管理器中显示", () => RevealPDFAsync(Text(doc, "input_path"))));
         return menu;
     }
 }

@@ -12,16 +12,16 @@ public sealed partial class MainWindow:Window{
   searchResultsButton.Content="结果 "+hits.Count;searchResultsButton.IsEnabled=hits.Count>0;searchProgress.Text=hits.Count==0?"未找到匹配文字":limited?"结果较多，已显示部分命中":"共 "+hits.Count+" 页匹配";if(hits.Count>0)searchResultsFlyout.ShowAt(searchResultsButton);}catch(OperationCanceledException){return;}catch{if(generation!=documentSearchGeneration||windowClosed)return;searchProgress.Text="搜索失败，请重试";throw;}finally{if(documentSearchCancellation==cancellation)documentSearchCancellation=null;}}
  void InitializeShortcuts(){root.KeyboardAcceleratorPlacementMode=KeyboardAcceleratorPlacementMode.Hidden;
   const VirtualKey comma=(VirtualKey)188,plus=(VirtualKey)187,minus=(VirtualKey)189;
-  AddShortcut(VirtualKey.O,VirtualKeyModifiers.Control,ImportAsync,()=>translationCancellation==null&&!translationPreparing);
+  AddShortcut(VirtualKey.O,VirtualKeyModifiers.Control,ImportPdfAsync,()=>translationCancellation==null&&!translationPreparing);
   AddShortcut(VirtualKey.E,VirtualKeyModifiers.Control|VirtualKeyModifiers.Shift,()=>ExportTranslationAsync("translated"),()=>ReadingExportAvailable);
   AddShortcut(comma,VirtualKeyModifiers.Control,SettingsAsync);
   AddShortcut(VirtualKey.F,VirtualKeyModifiers.Control,()=>{ShowDocumentSearch();return Task.CompletedTask;},()=>selected!=null&&settingsOverlay==null);
   bool ReaderAvailable()=>selected!=null&&settingsOverlay==null;
-  AddShortcut(plus,VirtualKeyModifiers.Control,()=>Magnify(.25),ReaderAvailable);
-  AddShortcut(plus,VirtualKeyModifiers.Control|VirtualKeyModifiers.Shift,()=>Magnify(.25),ReaderAvailable);
-  AddShortcut(VirtualKey.Add,VirtualKeyModifiers.Control,()=>Magnify(.25),ReaderAvailable);
-  AddShortcut(minus,VirtualKeyModifiers.Control,()=>Magnify(-.25),ReaderAvailable);
-  AddShortcut(VirtualKey.Subtract,VirtualKeyModifiers.Control,()=>Magnify(-.25),ReaderAvailable);
+  AddShortcut(plus,VirtualKeyModifiers.Control,()=>HandleZoomWheel(.25),ReaderAvailable);
+  AddShortcut(plus,VirtualKeyModifiers.Control|VirtualKeyModifiers.Shift,()=>HandleZoomWheel(.25),ReaderAvailable);
+  AddShortcut(VirtualKey.Add,VirtualKeyModifiers.Control,()=>HandleZoomWheel(.25),ReaderAvailable);
+  AddShortcut(minus,VirtualKeyModifiers.Control,()=>HandleZoomWheel(-.25),ReaderAvailable);
+  AddShortcut(VirtualKey.Subtract,VirtualKeyModifiers.Control,()=>HandleZoomWheel(-.25),ReaderAvailable);
   bool AnnotationHistoryAvailable(){var available=ReaderAvailable();if(available){var focused=FocusManager.GetFocusedElement(root.XamlRoot);available=focused is not TextBox and not PasswordBox and not RichEditBox;}return available;}
   AddShortcut(VirtualKey.Z,VirtualKeyModifiers.Control,()=>StepAnnotationsAsync(false),AnnotationHistoryAvailable);
   AddShortcut(VirtualKey.Y,VirtualKeyModifiers.Control,()=>StepAnnotationsAsync(true),AnnotationHistoryAvailable);

@@ -40,8 +40,8 @@ public sealed partial class MainWindow : Window
                 var notice = HasReading ? structuredReading.CurrentPageNotice : null;
                 label.Visibility = notice is null ? Visibility.Visible : Visibility.Collapsed;
                 readingPageNotice.Visibility = notice is null ? Visibility.Collapsed : Visibility.Visible;
-                readingPageNoticeText.Text = notice is null ? "" : label.Text + " · " + notice.Value.Title;
-                var detail = notice?.Detail ?? "";
+                readingPageNoticeText.Text = notice is null ? "" : label.Text + " · " + notice.Value.Short;
+                var detail = notice?.Details ?? "";
                 ToolTipService.SetToolTip(readingPageNotice, detail.Length > 0 ? detail : null);
                 AutomationProperties.SetName(readingPageNotice, detail);
                 AutomationProperties.SetHelpText(readingPageNotice, detail);
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         }
         var sourceBox = new TextBox { Header = "原文", Text = source, PlaceholderText = "例如 servo drive", MaxLength = 200 };
         var targetBox = new TextBox { Header = "译文", PlaceholderText = "留空表示保留原文不译", MaxLength = 200 };
-        var picker = await WritableGlossaryPickerAsync(null);
+        var picker = await GlossaryPickerAsync(null);
         picker.Header = "术语表";
         var addedToCurrent = HasReading && translationCancellation is null && !translationPreparing;
         var retranslate = new CheckBox { Content = "立即重译阅读稿中包含这个术语的段落", IsChecked = addedToCurrent, IsEnabled = addedToCurrent };
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
         var serviceId = Text(services, "active_id");
         if (serviceId == "") { status.Text = "请先配置翻译服务。"; return null; }
 
-        var picker = await WritableGlossaryPickerAsync(preferredGlossary);
+        var picker = await GlossaryPickerAsync(preferredGlossary);
         var rows = new StackPanel { Spacing = 4 };
         var busy = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 60, 0, 60) };
         busy.Children.Add(new ProgressRing { IsActive = true, Width = 32, Height = 32 });

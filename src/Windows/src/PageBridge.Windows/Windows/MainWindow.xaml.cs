@@ -34,11 +34,11 @@ public sealed partial class MainWindow : Window
             Render();
             try
             {
-                snapshot = await aod.backend!.CallAsync(action);
+                snapshot = await owner.backend!.CallAsync(action);
             }
             catch (Exception error)
             {
-                if (!aod.windowClosed) HandlePollFailure(error);
+                if (!owner.windowClosed) HandlePollFailure(error);
             }
             finally
             {
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
                     if (requestPending) continue;
                     try
                     {
-                        snapshot = await aod.backend!.CallAsync("update_status");
+                        snapshot = await owner.backend!.CallAsync("update_status");
                         var current = Text(snapshot, "state");
                         if (current is "checking" or "downloading") commandError = null;
                         else cancelPending = false;
@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
                     }
                     catch (Exception error)
                     {
-                        if (!aod.windowClosed && !polling.IsCancellationRequested)
+                        if (!owner.windowClosed && !polling.IsCancellationRequested)
                             HandlePollFailure(error);
                     }
                 }
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             catch (OperationCanceledException) { }
             catch (Exception error)
             {
-                if (!aod.windowClosed && !polling.IsCancellationRequested)
+                if (!owner.windowClosed && !polling.IsCancellationRequested)
                     HandlePollFailure(error);
             }
         }
@@ -87,8 +87,8 @@ public sealed partial class MainWindow : Window
         {
             if (state == "ready")
             {
-                args.Cancel = aod.UpdateInstallBusy || requestPending;
-                aod.installRequested = !args.Cancel;
+                args.Cancel = owner.UpdateInstallBusy || requestPending;
+                installRequested = !args.Cancel;
                 return;
             }
             args.Cancel = true;
@@ -174,13 +174,13 @@ public sealed partial class MainWindow : Window
                 loadedBuiltin = Flag(detail, "builtin");
                 nameBox.Text = Text(detail, "name");
                 textBox.Text = Text(detail, "text");
-                SetLanguage(sourcePicker, Text(detail, "source_language"));
-                SetLanguage(targetPicker, Text(detail, "target_language"));
+                SelectPickerValue(sourcePicker, Text(detail, "source_language"));
+                SelectPickerValue(targetPicker, Text(detail, "target_language"));
             }
             loadedName = nameBox.Text;
             loadedText = textBox.Text;
-            loadedSource = Language(sourcePicker);
-            loadedTarget = Language(targetPicker);
+            loadedSource = PickerValue(sourcePicker);
+            loadedTarget = PickerValue(targetPicker);
             nameBox.IsReadOnly = loadedBuiltin;
             textBox.IsReadOnly = loadedBuiltin;
             sourcePicker.IsEnabled = targetPicker.IsEnabled = !loadedBuiltin && selectId != null;
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
         }
         public async void Add(object s, RoutedEventArgs e)
         {
-            if (!await CommitAsync()) return;
+            if (!await SaveAsync()) return;
             try
             {
                 var created = await api.backend!.CallAsync("glossary_create",
@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
         }
         public async void Duplicate(object s, RoutedEventArgs e)
         {
-            if (loadedId == null || !await CommitAsync()) return;
+            if (loadedId == null || !await SaveAsync()) return;
             try
             {
                 var copy = await api.backend!.CallAsync("glossary_duplicate",
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
         }
         public async void Import(object s, RoutedEventArgs e)
         {
-            if (!await CommitAsync()) return;
+            if (!await SaveAsync()) return;
             try
             {
                 var files = await new FileOpenPicker(api.AppWindow.Id)
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
         }
         public async void Export(object s, RoutedEventArgs e)
         {
-            if (loadedId == null || !await CommitAsync()) return;
+            if (loadedId == null || !await SaveAsync()) return;
             try
             {
                 var destination = await new FileSavePicker(api.AppWindow.Id)
@@ -288,7 +288,7 @@ public sealed partial class MainWindow : Window
             // when the user selects the same row after fixing the problem.
             if (suppress || list.SelectedItem is not ListViewItem item
                 || (string?)item.Tag == loadedId) return;
-            if (await CommitAsync()) await LoadAsync((string?)item.Tag);
+            if (await SaveAsync()) await LoadAsync((string?)item.Tag);
             else
             {
                 suppress = true;
@@ -300,7 +300,7 @@ public sealed partial class MainWindow : Window
         public async void ClosingAsync(ContentDialog sender, ContentDialogClosingEventArgs args)
         {
             var deferral = args.GetDeferral();
-            try { if (!await CommitAsync()) args.Cancel = true; }
+            try { if (!await SaveAsync()) args.Cancel = true; }
             finally { deferral.Complete(); }
         }
         public async void Loaded(ContentDialog sender, ContentDialogOpenedEventArgs args)
@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
         }
         public async void Extract(object s, RoutedEventArgs e)
         {
-            if (await CommitAsync()) { extracting = true; dialog.Hide(); }
+            if (await SaveAsync()) { extracting = true; dialog.Hide(); }
         }
     }
 }

@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
         pageNavigation.BorderBrush = LineBrush;
         readingInspector.Background = BarBrush;
         readingInspector.BorderBrush = LineBrush;
-        ((Border)readingInspector.Children[0]).BorderBrush = LineBrush;
+        ((Grid)readingInspector.Children[0]).BorderBrush = LineBrush;
         for (int i = 0; i < navigationTabs.Count; i++) navigationTabs[i].Background = i == navigationTab ? Dark ? Brush(67, 67, 67) : Brush(255, 255, 255) : Clear;
         for (int i = 0; i < inspectorTabs.Count; i++) inspectorTabs[i].Background = inspectorKind == (i == 0 ? "assistant" : "notes") ? Dark ? Brush(67, 67, 67) : Brush(232, 232, 232) : Clear;
         notesTool.Background = inspectorKind == "notes" ? new SolidColorBrush(Color.FromArgb(35, 10, 132, 255)) : Clear;

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
     private readonly List<FrameworkElement> themedBars = [];
     private ContinuousPdfPane? originalPages;
     private readonly Dictionary<string, int> pendingReading = [];
-    private DispatcherQueueTimer? readingTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? readingTimer;
     private bool bindingPages;
     private bool savingReading;
     private bool closingAfterReading;
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
             else if (item == "适合宽度") SetReaderZoom(1);
         };
         page.ValueChanged += (_, _) => { if (!loading && selected is not null && !double.IsNaN(page.Value)) JumpToPage((int)page.Value); };
-        translateButton.Click += async (_, _) => await Attempt(() => RunTranslationAsync());
+        translateButton.Click += async (_, _) => await Attempt(() => RunTranslationAsync(null));
         originalPages.Activated += _ => ActivateOriginal();
         originalPages.PositionChanged += ReaderPositionChanged;
         originalPages.PreviewError += message => status.Text = $"预览加载失败：{message}";
@@ -231,12 +231,6 @@ public sealed partial class MainWindow : Window
     }
     private static string Text(JsonNode? node, string key) => node?[key]?.GetValue<string>() ?? "";
     private static bool Flag(JsonNode? node, string key) => node?[key]?.GetValue<bool>() == true;
-    private async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
-    {
-        await dialogs.WaitAsync();
-        try { return await dialog.ShowAsync(); }
-        finally { dialogs.Release(); }
-    }
     private async Task Attempt(Func<Task> action)
     {
         if (updateInstallPreparing || windowClosed) return;

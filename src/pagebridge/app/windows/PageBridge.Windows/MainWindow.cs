@@ -19,9 +19,9 @@ namespace PageBridge.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class SearchPanel
+    private sealed partial class DocumentPicker
     {
-        internal async System.Threading.Tasks.Task Search()
+        internal async System.Threading.Tasks.Task SearchAsync()
         {
             var text = query.Text.Trim();
             if (text.Length < 2) return;
@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
         internal bool IsClicked(ListViewItem item) => item.Content == e.ClickedItem;
     }
 
-    private sealed class TranslationOptions
+    private sealed partial class TranslationOptions
     {
         public Grid pageRow;
         public ComboBox range;
@@ -113,10 +113,10 @@ public sealed partial class MainWindow : Window
         internal bool MatchesLanguages(JsonObject glossary)
         {
             var sourceLanguage = Text(glossary, "source_language");
-            if (string.IsNullOrEmpty(sourceLanguage) || sourceLanguage == SelectedCode(source))
+            if (string.IsNullOrEmpty(sourceLanguage) || sourceLanguage == LanguageCode(source))
             {
                 var targetLanguage = Text(glossary, "target_language");
-                return string.IsNullOrEmpty(targetLanguage) || targetLanguage == SelectedCode(target);
+                return string.IsNullOrEmpty(targetLanguage) || targetLanguage == LanguageCode(target);
             }
             return false;
         }
@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
             args.Cancel = error.Text != "";
         }
 
-        internal TranslationChoice Choice() => new TranslationChoice(SelectedCode(source), SelectedCode(target), range.SelectedIndex == 1 ? pages.Text.Trim() : null, chosenIds.ToList(), owner.HasReading && range.SelectedIndex == 1 && append.IsChecked == true, chosenTables);
+        internal TranslationChoice Choice() => new TranslationChoice(LanguageCode(source), LanguageCode(target), range.SelectedIndex == 1 ? pages.Text.Trim() : null, chosenIds.ToList(), owner.HasReading && range.SelectedIndex == 1 && append.IsChecked == true, chosenTables);
 
         internal void ManageGlossaries(object sender, RoutedEventArgs e)
         {
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
         internal bool Matches(ComboBoxItem x) => (string)x.Tag == initial;
     }
 
-    private sealed class UpdateDialog
+    private sealed partial class UpdateWindow
     {
         public MainWindow owner;
         public string state;

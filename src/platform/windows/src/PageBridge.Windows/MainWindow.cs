@@ -14,6 +14,7 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class NewIdFilter
     {
+        public required HashSet<string> known;
         public bool IsNew(JsonNode? node) => !known.Contains(Text(node, "id"));
     }
 
