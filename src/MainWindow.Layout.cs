@@ -149,6 +149,7 @@ public sealed partial class MainWindow : Window
             await Attempt(() => HandleZoomWheel(Math.Sign(e.GetCurrentPoint(root).Properties.MouseWheelDelta) * .1));
         }), true);
         root.ActualThemeChanged += (_, _) => ApplyTheme();
+        root.Loaded += (_, _) => ApplyTheme();
         ApplyTheme();
         UpdateDocumentState();
     }

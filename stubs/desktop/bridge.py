@@ -1,12 +1,9 @@
-# PageBridge engine stand-in.
-# A plain stand-in for the PageBridge engine (desktop/bridge.py of the product, which is not in this
-# repository), so that BackendClient has a real process to talk to. It speaks the same UTF-8 JSON-lines
-# protocol: a request with requestId and protocolVersion belongs to the persistent local session (one
-# envelope line per request); any other request is a one-shot job (ready, stage/progress, then one
-# result or error, exit 0; a {"action":"cancel"} line ends it with an error).
-# It has no translation model: a block's "translation" is its source text with the chosen glossaries'
-# terms replaced by their targets, marked with the target language (for example "[zh] ").
-# Everything is kept as JSON files under the request's dataRoot. Needs Python 3.11 and PyMuPDF (fitz).
+# PageBridge engine stand-in: a plain stand-in for the PageBridge engine (desktop/bridge.py of the product, not in
+# this repository). Same UTF-8 JSON-lines protocol as the product: a request with requestId and protocolVersion is
+# part of the persistent local session (one envelope line per request); any other request is a one-shot job (ready,
+# stage/progress, one result or error, exit 0; a {"action":"cancel"} line ends it with an error). No translation
+# model: a block's "translation" is its source text with the chosen glossaries' terms replaced by their targets,
+# marked with the target language (e.g. "[zh] "). Data is JSON under the request's dataRoot. Python 3.11 + PyMuPDF.
 import csv
 import hashlib
 import html
@@ -31,13 +28,10 @@ import fitz
 
 MAX_LINE = 1024 * 1024
 TIMEOUT = 30
-MAX_DOWNLOAD = 200 * 1024 * 1024
-HEADERS = {"User-Agent": "PageBridge/1.0 (engine stand-in)"}
 NET_ERRORS = (OSError, http.client.HTTPException, ValueError)
-STOP = set("a an the of and or in on for to with by from at as is are was were be been being this that these "
-           "those it its we our their they which who into than then also not can may such using use used based "
-           "via over under between each all any more most other some what when where how why do does did has "
-           "have had will would should could there here".split())
+STOP = set("a an the of and or in on for to with by from at as is are was were be been this that these those it its we "
+           "our they which into than then also not can may such using use based via over under between each all any "
+           "more most other some what when where how do does did has have had will would should could about".split())
 
 
 class EngineError(Exception):
@@ -51,7 +45,7 @@ class Cancelled(Exception):
 
 
 class Job:
-    """Event sink of one request: a job process emits events and watches for cancel; a local call does neither."""
+    """A job process emits events and watches for cancel; a local call does neither."""
 
     def __init__(self, emit=None):
         self.emit = emit
@@ -74,7 +68,7 @@ def log(*parts):
     print(*parts, file=sys.stderr, flush=True)
 
 
-# ---------------------------------------------------------------- files
+# --- files and small helpers
 
 def read_json(path, default):
     try:
@@ -110,7 +104,7 @@ def write_bytes(path, data):
 
 
 def write_json(path, value):
-    write_bytes(path, json.dumps(value, ensure_ascii=False, indent=1).encode("utf-8"))
+    write_bytes(path, json.dumps(value, ensure_ascii=False).encode("utf-8"))
 
 
 def save_pdf(pdf, path):
@@ -142,8 +136,6 @@ def file_sha256(path):
     return _hashes[key]
 
 
-# ---------------------------------------------------------------- request values
-
 def text(req, key):
     value = req.get(key)
     return value.strip() if isinstance(value, str) else ""
@@ -162,11 +154,15 @@ def strings(value):
     return [v for v in value if isinstance(v, str) and v] if isinstance(value, list) else []
 
 
+def find(items, item_id, message, code="engine_error"):
+    for item in items:
+        if item["id"] == item_id:
+            return item
+    raise EngineError(message, code)
+
+
 def destination(req, *suffixes):
-    dest = text(req, "destination")
-    if not dest:
-        raise EngineError("请选择保存位置。")
-    dest = os.path.abspath(dest)
+    dest = os.path.abspath(text(req, "destination") or ".")
     if not dest.lower().endswith(suffixes):
         raise EngineError(f"保存文件的扩展名必须是 {' 或 '.join(suffixes)}。")
     if not os.path.isdir(os.path.dirname(dest)):
@@ -179,11 +175,15 @@ def fold(value):
     return "".join(c.lower() if len(c.lower()) == 1 else c for c in value)
 
 
-def rect_json(rect):
-    return {"x": round(rect.x0, 2), "y": round(rect.y0, 2), "width": round(rect.width, 2), "height": round(rect.height, 2)}
+def rect_json(r):
+    return {"x": round(r.x0, 2), "y": round(r.y0, 2), "width": round(r.width, 2), "height": round(r.height, 2)}
 
 
-# ---------------------------------------------------------------- library
+def web(url):
+    return re.match(r"https?://", url, re.I)
+
+
+# --- library
 
 def load_library(root):
     return read_json(os.path.join(root, "library.json"), {"documents": [], "folders": []})
@@ -194,10 +194,11 @@ def save_library(root, lib):
 
 
 def get_doc(lib, doc_id):
-    for doc in lib["documents"]:
-        if doc["id"] == doc_id:
-            return doc
-    raise EngineError("文档不存在或已被删除。", "invalid_document")
+    return find(lib["documents"], doc_id, "文档不存在或已被删除。", "invalid_document")
+
+
+def doc_of(root, req):
+    return get_doc(load_library(root), req.get("document_id"))
 
 
 def change_doc(root, doc_id, **fields):
@@ -212,8 +213,8 @@ def doc_file(root, doc_id, name):
     return os.path.join(root, "documents", doc_id, name)
 
 
-def open_doc(root, doc_id):
-    rec = get_doc(load_library(root), doc_id)
+def open_doc(root, req):
+    rec = doc_of(root, req)
     try:
         return rec, fitz.open(rec["input_path"])
     except Exception as error:
@@ -226,28 +227,26 @@ def page_of(pdf, index):
     return pdf[index]
 
 
+def reading_of(rec):
+    return read_json(rec["reading_path"], None) if rec.get("reading_path") else None
+
+
 def import_pdf(root, path, name=None):
     if not isinstance(path, str) or not os.path.isfile(path):
         raise EngineError("找不到要导入的文件。")
     try:
-        pdf = fitz.open(path)
+        with fitz.open(path) as pdf:
+            usable, locked, count = pdf.is_pdf, pdf.needs_pass, pdf.page_count
     except Exception as error:
         raise EngineError("无法打开该文件，它不是有效的 PDF。") from error
-    with pdf:
-        if not pdf.is_pdf:
-            raise EngineError("该文件不是 PDF。")
-        if pdf.needs_pass:
-            raise EngineError("该 PDF 有密码保护，无法导入。")
-        count = pdf.page_count
-    if count < 1:
-        raise EngineError("该 PDF 没有页面。")
+    if not usable or locked or count < 1:
+        raise EngineError("该 PDF 有密码保护，无法导入。" if locked else "该文件不是可用的 PDF。")
     digest = file_sha256(path)
     lib = load_library(root)
     for doc in lib["documents"]:
-        if doc.get("sha256") == digest:
-            if doc.get("trashed"):
-                doc["trashed"] = False
-                save_library(root, lib)
+        if doc.get("sha256") == digest:  # the same file again: the existing document, back from the trash
+            doc["trashed"] = False
+            save_library(root, lib)
             return doc
     doc_id = str(uuid.uuid4())
     target = doc_file(root, doc_id, "original.pdf")
@@ -265,83 +264,38 @@ def import_pdf(root, path, name=None):
     return rec
 
 
-def a_list(req, root, job):
-    return load_library(root)["documents"]
-
-
-def a_folders(req, root, job):
-    return load_library(root)["folders"]
-
-
-def a_import(req, root, job):
-    return import_pdf(root, req.get("path"))
-
-
 def set_folder(root, doc_id, folder_id):
     lib = load_library(root)
     doc = get_doc(lib, doc_id)
-    folder_id = folder_id if isinstance(folder_id, str) else ""
-    if folder_id and not any(f["id"] == folder_id for f in lib["folders"]):
-        raise EngineError("文件夹不存在。")
-    doc["folder_id"] = folder_id
+    doc["folder_id"] = find(lib["folders"], folder_id, "文件夹不存在。")["id"] if folder_id else ""
     save_library(root, lib)
     return doc
 
 
-def a_move(req, root, job):
-    return set_folder(root, req.get("document_id"), req.get("folder_id"))
-
-
-def a_set_document_folder(req, root, job):
-    return set_folder(root, req.get("id"), req.get("folder_id"))
-
-
-def a_set_document_favorite(req, root, job):
-    return change_doc(root, req.get("id"), favorite=bool(req.get("favorite")))
-
-
-def a_set_document_trashed(req, root, job):
-    return change_doc(root, req.get("id"), trashed=bool(req.get("trashed")))
-
-
 def a_rename_document(req, root, job):
     name = text(req, "value")
-    if not name:
-        raise EngineError("名称不能为空。")
-    if any(c in name for c in '\\/:*?"<>|'):
-        raise EngineError('名称不能包含 \\ / : * ? " < > | 这些字符。')
-    if not name.lower().endswith(".pdf"):
-        name += ".pdf"
-    return change_doc(root, req.get("document_id"), name=name)
+    if not name or any(c in name for c in '\\/:*?"<>|'):
+        raise EngineError('名称不能为空，也不能包含 \\ / : * ? " < > | 这些字符。')
+    return change_doc(root, req.get("document_id"), name=name if name.lower().endswith(".pdf") else name + ".pdf")
 
 
 def folder_name(req):
     name = text(req, "name")
-    if not name:
-        raise EngineError("文件夹名称不能为空。")
-    if len(name) > 100:
-        raise EngineError("文件夹名称不能超过 100 个字符。")
+    if not 1 <= len(name) <= 100:
+        raise EngineError("文件夹名称不能为空，也不能超过 100 个字符。")
     return name
-
-
-def get_folder(lib, folder_id):
-    for folder in lib["folders"]:
-        if folder["id"] == folder_id:
-            return folder
-    raise EngineError("文件夹不存在。")
 
 
 def a_create_folder(req, root, job):
     lib = load_library(root)
-    folder = {"id": str(uuid.uuid4()), "name": folder_name(req)}
-    lib["folders"].append(folder)
+    lib["folders"].append(folder := {"id": str(uuid.uuid4()), "name": folder_name(req)})
     save_library(root, lib)
     return folder
 
 
 def a_rename_folder(req, root, job):
     lib = load_library(root)
-    folder = get_folder(lib, req.get("folder_id"))
+    folder = find(lib["folders"], req.get("folder_id"), "文件夹不存在。")
     folder["name"] = folder_name(req)
     save_library(root, lib)
     return folder
@@ -349,10 +303,9 @@ def a_rename_folder(req, root, job):
 
 def a_delete_folder(req, root, job):
     lib = load_library(root)
-    folder = get_folder(lib, req.get("folder_id"))
-    lib["folders"].remove(folder)
+    lib["folders"].remove(folder := find(lib["folders"], req.get("folder_id"), "文件夹不存在。"))
     for doc in lib["documents"]:
-        if doc.get("folder_id") == folder["id"]:
+        if doc["folder_id"] == folder["id"]:
             doc["folder_id"] = ""
     save_library(root, lib)
     return {"deleted": folder["id"]}
@@ -360,36 +313,34 @@ def a_delete_folder(req, root, job):
 
 def a_recover(req, root, job):
     lib = load_library(root)
-    recovered = 0
-    for doc in lib["documents"]:
-        if doc.get("status") == "running":
-            doc["status"] = "partial" if doc.get("reading_path") and os.path.isfile(doc["reading_path"]) else "failed"
-            recovered += 1
-    if recovered:
-        save_library(root, lib)
-    return {"recovered": recovered}
+    stale = [doc for doc in lib["documents"] if doc["status"] == "running"]
+    for doc in stale:
+        doc["status"] = "partial" if doc["reading_path"] and os.path.isfile(doc["reading_path"]) else "failed"
+    save_library(root, lib)
+    return {"recovered": len(stale)}
 
 
 def a_reading(req, root, job):
     lib = load_library(root)
     doc = get_doc(lib, req.get("document_id"))
-    doc["current_page"] = min(max(integer(req, "page"), 1), doc["page_count"])
-    doc["last_opened"] = time.time()
+    doc.update(current_page=min(max(integer(req, "page"), 1), doc["page_count"]), last_opened=time.time())
     save_library(root, lib)
     return {"last_opened": doc["last_opened"], "current_page": doc["current_page"]}
 
 
-# ---------------------------------------------------------------- pages, text, search
+# --- pages, text, search
+# PyMuPDF gives text, links and annotations in unrotated page space; the client works in the displayed page
+# (page.rect), so coordinates go through page.rotation_matrix on the way out and derotation_matrix on the way in.
 
 def a_page_info(req, root, job):
-    rec, pdf = open_doc(root, req.get("document_id"))
+    rec, pdf = open_doc(root, req)
     with pdf:
         return {"pages": [{"width": round(p.rect.width, 2), "height": round(p.rect.height, 2), "rotation": p.rotation}
                           for p in pdf]}
 
 
 def a_render(req, root, job):
-    rec, pdf = open_doc(root, req.get("document_id"))
+    rec, pdf = open_doc(root, req)
     with pdf:
         page = page_of(pdf, req.get("page"))
         width = min(max(integer(req, "width"), 16), 4096)
@@ -403,25 +354,24 @@ def a_render(req, root, job):
 
 
 def a_page_text(req, root, job):
-    rec, pdf = open_doc(root, req.get("document_id"))
+    rec, pdf = open_doc(root, req)
     with pdf:
         page = page_of(pdf, req.get("page"))
-        view = page.rotation_matrix  # text and links come in unrotated page space; the client uses the displayed page
-        lines, tokens, links = {}, [], []
+        view, lines, tokens, links = page.rotation_matrix, {}, [], []
         for x0, y0, x1, y1, word, block, line, _ in page.get_text("words"):
             tokens.append({"text": word, "rect": rect_json(fitz.Rect(x0, y0, x1, y1) * view),
                            "line": lines.setdefault((block, line), len(lines))})
         for link in page.get_links():
             rect = rect_json(link["from"] * view)
             if link["kind"] in (fitz.LINK_GOTO, fitz.LINK_NAMED) and link.get("page", -1) >= 0:
-                links.append({"kind": "page", "page": link["page"], "url": "", "rect": rect})
+                links.append({"kind": "page", "page": link["page"], "url": "", "rect": rect, "anchor": {"page": link["page"]}})
             elif link["kind"] == fitz.LINK_URI and link.get("uri"):
-                links.append({"kind": "uri", "url": link["uri"], "rect": rect})
+                links.append({"kind": "uri", "url": link["uri"], "rect": rect, "anchor": {"url": link["uri"]}})
     return {"source_sha256": file_sha256(rec["input_path"]), "links": links, "tokens": tokens}
 
 
 def a_document_navigation(req, root, job):
-    rec, pdf = open_doc(root, req.get("document_id"))
+    rec, pdf = open_doc(root, req)
     with pdf:
         toc = pdf.get_toc(simple=True)
     return {"entries": [{"page": page - 1, "depth": max(level - 1, 0), "title": title}
@@ -429,29 +379,19 @@ def a_document_navigation(req, root, job):
 
 
 def find_on_page(page, query):
-    """Hits of a folded, space-normalised query; one rect per text line a hit touches."""
-    view = page.rotation_matrix
+    """Hits of a folded, space-normalised query; one rect per text line that a hit touches."""
     chars, boxes, owners, line_text = [], [], [], []
     for block in page.get_text("rawdict")["blocks"]:
         for line in block.get("lines", ()):
-            lid = len(line_text)
-            parts = []
-            for span in line["spans"]:
-                for ch in span["chars"]:
-                    parts.append(ch["c"])
-                    blank = ch["c"].isspace()
-                    if blank and (not chars or chars[-1] == " "):
-                        continue
+            parts = [ch for span in line["spans"] for ch in span["chars"]]
+            for ch in parts + [{"c": " "}]:
+                blank = ch["c"].isspace()
+                if not (blank and (not chars or chars[-1] == " ")):
                     chars.append(" " if blank else ch["c"])
-                    boxes.append(None if blank else fitz.Rect(ch["bbox"]) * view)
-                    owners.append(lid)
-            line_text.append("".join(parts).strip())
-            if chars and chars[-1] != " ":
-                chars.append(" ")
-                boxes.append(None)
-                owners.append(lid)
-    haystack = fold("".join(chars))
-    hits = []
+                    boxes.append(None if blank else fitz.Rect(ch["bbox"]) * page.rotation_matrix)
+                    owners.append(len(line_text))
+            line_text.append("".join(ch["c"] for ch in parts).strip())
+    haystack, hits = fold("".join(chars)), []
     at = haystack.find(query)
     while at >= 0:
         rects = {}
@@ -468,7 +408,7 @@ def a_search_document(req, root, job):
     query = fold(" ".join(text(req, "query").split()))[:200]
     if not query:
         raise EngineError("请输入要查找的文字。")
-    rec, pdf = open_doc(root, req.get("document_id"))
+    rec, pdf = open_doc(root, req)
     hits, truncated = [], False
     with pdf:
         index = min(max(integer(req, "start_page", 0), 0), pdf.page_count)
@@ -480,52 +420,46 @@ def a_search_document(req, root, job):
             hits += found[:400]
             index += 1
         next_page = index if index < pdf.page_count else None
-    return {"source_sha256": file_sha256(rec["input_path"]), "hits": hits, "truncated": truncated,
-            "next_page": next_page}
+    return {"source_sha256": file_sha256(rec["input_path"]), "hits": hits, "truncated": truncated, "next_page": next_page}
 
 
 def a_library_search(req, root, job):
+    """Original text and readings' translated text; one hit per page."""
     query = " ".join(text(req, "query").split())
     if len(query) < 2:
         raise EngineError("请输入至少 2 个字符。")
-    needle, hits, limited = fold(query), [], False
+    hits, limited = [], False
     for rec in load_library(root)["documents"]:
-        if rec.get("trashed") or limited:
+        if rec["trashed"]:
             continue
         try:
             with fitz.open(rec["input_path"]) as pdf:
                 pages = [(p.number, False, p.get_text("text")) for p in pdf]
-        except Exception as error:
-            log(f"library_search skipped {rec['id']}: {error}")
-            continue
-        reading = read_json(rec["reading_path"], None) if rec.get("reading_path") else None
-        for key, page in sorted((reading or {}).get("pages", {}).items(), key=lambda item: int(item[0])):
+        except Exception:
+            continue  # a missing or damaged file is simply not searched
+        for key, page in (reading_of(rec) or {}).get("pages", {}).items():
             pages.append((int(key), True, " ".join(b["translatedText"] for b in page["blocks"])))
         for index, in_translation, body in pages:
             body = " ".join(body.split())
-            at = fold(body).find(needle)
+            at = fold(body).find(fold(query))
             if at < 0:
                 continue
-            if len(hits) >= 200:
-                limited = True
+            if limited := len(hits) >= 200:
                 break
             start = max(0, at - 40)
             prefix = "…" if start else ""
             hits.append({"document_id": rec["id"], "document_name": rec["name"], "page": index + 1,
                          "in_translation": in_translation, "snippet": prefix + body[start:at + len(query) + 80],
                          "match_start": at - start + len(prefix), "match_length": len(query)})
-    results = [{"document_id": h["document_id"], "page": h["page"], "in_translation": h["in_translation"]}
-               for h in hits]
-    return {"query": query, "results": results, "hits": hits, "limited": limited}
+        if limited:
+            break
+    return {"query": query, "results": hits, "hits": hits, "limited": limited}
 
 
-# ---------------------------------------------------------------- annotations
-
-KINDS = ("highlight", "underline", "note", "bookmark")
-
+# --- annotations
 
 def annotations_of(root, req, check=True):
-    rec = get_doc(load_library(root), req.get("document_id"))
+    rec = doc_of(root, req)
     digest = file_sha256(rec["input_path"])
     if check and req.get("source_sha256") != digest:
         raise EngineError("文档内容已变化，请重新打开文档后再试。", "document_changed")
@@ -538,30 +472,19 @@ def save_annotations(root, rec, digest, items):
 
 
 def clean_annotation(raw, page_count, old=None):
-    if not isinstance(raw, dict):
-        raise EngineError("批注内容无效。")
-    kind = raw.get("kind")
-    if kind not in KINDS:
-        raise EngineError(f"不支持的批注类型：{kind}")
-
-    def page_number(value):
-        if isinstance(value, bool) or not isinstance(value, int) or not 0 <= value < page_count:
-            raise EngineError("批注的页码超出范围。")
-        return value
-
-    regions = []
-    for region in raw.get("regions") or []:
-        rect = region.get("rect") if isinstance(region, dict) else None
-        if not isinstance(rect, dict) or not all(isinstance(rect.get(k), (int, float)) for k in ("x", "y", "width", "height")):
-            raise EngineError("批注区域无效。")
-        regions.append({"page": page_number(region.get("page")),
-                        "rect": {k: float(rect[k]) for k in ("x", "y", "width", "height")}})
+    try:
+        page = int(raw["page"])
+        regions = [{"page": int(r["page"]), "rect": {k: float(r["rect"][k]) for k in ("x", "y", "width", "height")}}
+                   for r in raw.get("regions") or []]
+    except (AttributeError, KeyError, TypeError, ValueError):
+        raise EngineError("批注内容无效。") from None
+    if raw.get("kind") not in ("highlight", "underline", "note", "bookmark") or \
+            not all(0 <= p < page_count for p in [page] + [r["page"] for r in regions]):
+        raise EngineError("批注的类型或页码无效。")
     now = time.time()
-    return {"id": (old or {}).get("id") or (raw.get("id") if isinstance(raw.get("id"), str) and raw["id"] else str(uuid.uuid4())),
-            "kind": kind, "page": page_number(raw.get("page")), "regions": regions,
-            "selected_text": raw.get("selected_text") if isinstance(raw.get("selected_text"), str) else "",
-            "note": raw.get("note") if isinstance(raw.get("note"), str) else "", "tags": strings(raw.get("tags")),
-            "created_at": (old or {}).get("created_at", now), "updated_at": now}
+    return {"id": old["id"] if old else str(raw.get("id") or uuid.uuid4()), "kind": raw["kind"], "page": page,
+            "regions": regions, "selected_text": str(raw.get("selected_text") or ""), "note": str(raw.get("note") or ""),
+            "tags": strings(raw.get("tags")), "created_at": old["created_at"] if old else now, "updated_at": now}
 
 
 def a_annotations(req, root, job):
@@ -570,31 +493,28 @@ def a_annotations(req, root, job):
 
 
 def a_save_annotation(req, root, job):
+    """Appends; an annotation that brings its id (undo of a delete) keeps it."""
     rec, digest, items = annotations_of(root, req)
     annotation = clean_annotation(req.get("annotation"), rec["page_count"])
-    items = [a for a in items if a["id"] != annotation["id"]] + [annotation]
-    return save_annotations(root, rec, digest, items)
+    return save_annotations(root, rec, digest, [a for a in items if a["id"] != annotation["id"]] + [annotation])
 
 
 def a_update_annotation(req, root, job):
     rec, digest, items = annotations_of(root, req)
     raw = req.get("annotation") if isinstance(req.get("annotation"), dict) else {}
-    for i, old in enumerate(items):
-        if old["id"] == raw.get("id"):
-            items[i] = clean_annotation({**old, **raw}, rec["page_count"], old)
-            return save_annotations(root, rec, digest, items)
-    raise EngineError("批注不存在或已被删除。")
+    old = find(items, raw.get("id"), "批注不存在或已被删除。")
+    items[items.index(old)] = clean_annotation({**old, **raw}, rec["page_count"], old)
+    return save_annotations(root, rec, digest, items)
 
 
 def a_delete_annotation(req, root, job):
     rec, digest, items = annotations_of(root, req)
-    kept = [a for a in items if a["id"] != req.get("annotation_id")]
-    if len(kept) == len(items):
-        raise EngineError("批注不存在或已被删除。")
-    return save_annotations(root, rec, digest, kept)
+    items.remove(find(items, req.get("annotation_id"), "批注不存在或已被删除。"))
+    return save_annotations(root, rec, digest, items)
 
 
 def a_export_annotations(req, root, job):
+    """Highlights, underlines and notes as PDF annotations (bookmarks only go to the notes)."""
     rec, digest, items = annotations_of(root, req)
     dest = destination(req, ".pdf")
     with fitz.open(rec["input_path"]) as pdf:
@@ -603,8 +523,8 @@ def a_export_annotations(req, root, job):
                 continue
             by_page = {}
             for region in item["regions"]:
-                r = region["rect"]
-                by_page.setdefault(region["page"], []).append(fitz.Rect(r["x"], r["y"], r["x"] + r["width"], r["y"] + r["height"]))
+                x, y, w, h = (region["rect"][k] for k in ("x", "y", "width", "height"))
+                by_page.setdefault(region["page"], []).append(fitz.Rect(x, y, x + w, y + h))
             for number, rects in (by_page or {item["page"]: [fitz.Rect(18, 18, 38, 38)]}).items():
                 page = pdf[number]
                 rects = [r * page.derotation_matrix for r in rects]
@@ -628,39 +548,30 @@ def a_export_notes(req, root, job):
     out = [f"# {os.path.splitext(rec['name'])[0]} 的批注", ""]
     for item in sorted(items, key=lambda a: (a["page"], a["created_at"])):
         out += [f"## 第 {item['page'] + 1} 页 · {labels[item['kind']]}", ""]
-        if item["selected_text"]:
-            out += ["> " + line for line in item["selected_text"].splitlines()] + [""]
-        if item["note"]:
-            out += [item["note"], ""]
-        if item["tags"]:
-            out += ["标签：" + "、".join(item["tags"]), ""]
-    if not items:
-        out.append("（暂无批注）")
-    write_bytes(dest, "\n".join(out).encode("utf-8"))
+        out += ["> " + line for line in item["selected_text"].splitlines()] + [""] if item["selected_text"] else []
+        out += [item["note"], ""] if item["note"] else []
+        out += ["标签：" + "、".join(item["tags"]), ""] if item["tags"] else []
+    write_bytes(dest, "\n".join(out if items else out + ["（暂无批注）"]).encode("utf-8"))
     return {"path": dest}
 
 
-# ---------------------------------------------------------------- translation service profiles
+# --- translation service profiles
 
 def load_profiles(root):
     return read_json(os.path.join(root, "profiles.json"), {"active_id": "", "profiles": []})
 
 
-def profiles_result(data):
-    return {"active_id": data["active_id"],
-            "profiles": [{"id": p["id"], "translation_service_id": p["id"], "name": p["name"], "model": p["model"],
-                          "base_url": p["base_url"], "has_key": bool(p.get("api_key"))} for p in data["profiles"]]}
-
-
-def get_profile(data, profile_id):
-    for profile in data["profiles"]:
-        if profile["id"] == profile_id:
-            return profile
-    raise EngineError("翻译服务不存在。")
+def save_profiles(root, data):
+    """The API keys stay in the file and are never answered."""
+    write_json(os.path.join(root, "profiles.json"), data)
+    return a_profiles(None, root, None)
 
 
 def a_profiles(req, root, job):
-    return profiles_result(load_profiles(root))
+    data = load_profiles(root)
+    return {"active_id": data["active_id"],
+            "profiles": [{"id": p["id"], "translation_service_id": p["id"], "name": p["name"], "model": p["model"],
+                          "base_url": p["base_url"], "has_key": bool(p["api_key"])} for p in data["profiles"]]}
 
 
 def a_profile_save(req, root, job):
@@ -668,49 +579,41 @@ def a_profile_save(req, root, job):
     name, base_url = text(req, "name"), text(req, "base_url")
     if not name:
         raise EngineError("请填写服务名称。")
-    if base_url and not re.match(r"https?://\S+$", base_url):
+    if base_url and not web(base_url):
         raise EngineError("服务地址必须以 http:// 或 https:// 开头。")
     if text(req, "profile_id"):
-        profile = get_profile(data, text(req, "profile_id"))
+        profile = find(data["profiles"], text(req, "profile_id"), "翻译服务不存在。")
     else:
-        profile = {"id": str(uuid.uuid4()), "api_key": ""}
-        data["profiles"].append(profile)
+        data["profiles"].append(profile := {"id": str(uuid.uuid4()), "api_key": ""})
     profile.update(name=name, model=text(req, "model"), base_url=base_url)
-    if isinstance(req.get("api_key"), str):
+    if isinstance(req.get("api_key"), str):  # omitted keeps the stored key, "" clears it
         profile["api_key"] = req["api_key"].strip()
     data["active_id"] = data["active_id"] or profile["id"]
-    write_json(os.path.join(root, "profiles.json"), data)
-    return {**profiles_result(data), "saved_id": profile["id"]}
+    return {**save_profiles(root, data), "saved_id": profile["id"]}
 
 
 def a_profile_delete(req, root, job):
     data = load_profiles(root)
-    data["profiles"].remove(get_profile(data, req.get("profile_id")))
+    data["profiles"].remove(find(data["profiles"], req.get("profile_id"), "翻译服务不存在。"))
     if not any(p["id"] == data["active_id"] for p in data["profiles"]):
         data["active_id"] = data["profiles"][0]["id"] if data["profiles"] else ""
-    write_json(os.path.join(root, "profiles.json"), data)
-    return profiles_result(data)
+    return save_profiles(root, data)
 
 
 def a_profile_activate(req, root, job):
     data = load_profiles(root)
-    data["active_id"] = get_profile(data, req.get("profile_id"))["id"]
-    write_json(os.path.join(root, "profiles.json"), data)
-    return profiles_result(data)
+    data["active_id"] = find(data["profiles"], req.get("profile_id"), "翻译服务不存在。")["id"]
+    return save_profiles(root, data)
 
 
-# ---------------------------------------------------------------- glossaries
+# --- glossaries
+# Text format: one "source = target" per line, a source alone is kept untranslated, "#" starts a comment.
 
 BUILTIN = [
     {"id": "builtin-computing-en-zh", "name": "计算机术语（英→中）", "source_language": "en", "target_language": "zh",
      "text": "# 内置术语表，只读；复制后可修改\nalgorithm = 算法\nneural network = 神经网络\nmachine learning = 机器学习\n"
              "deep learning = 深度学习\ndataset = 数据集\ncompiler = 编译器\noperating system = 操作系统\n"
-             "database = 数据库\nbandwidth = 带宽\nlatency = 延迟\nthroughput = 吞吐量\ncache = 缓存\nthread = 线程\n"
-             "GPU\nCPU\nAPI"},
-    {"id": "builtin-academic-en-zh", "name": "学术写作（英→中）", "source_language": "en", "target_language": "zh",
-     "text": "# 内置术语表，只读；复制后可修改\nabstract = 摘要\nintroduction = 引言\nrelated work = 相关工作\n"
-             "methodology = 研究方法\nexperiment = 实验\ndiscussion = 讨论\nconclusion = 结论\nreferences = 参考文献\n"
-             "appendix = 附录\net al."},
+             "database = 数据库\nbandwidth = 带宽\nlatency = 延迟\ncache = 缓存\nthread = 线程\nGPU\nCPU\nAPI"},
 ]
 
 
@@ -725,29 +628,22 @@ def save_glossaries(root, data):
 def parse_entries(body):
     entries = []
     for line in body.split("\n"):
-        line = line.strip()
-        if line and not line.startswith("#"):
-            source, _, target = line.partition("=")
-            if source.strip():
-                entries.append((source.strip(), target.strip()))
+        source, _, target = line.partition("=")
+        if source.strip() and not line.strip().startswith("#"):
+            entries.append((source.strip(), target.strip()))
     return entries
 
 
-def summary(g, builtin):
-    return {"id": g["id"], "name": g["name"], "entries": len(parse_entries(g["text"])), "builtin": builtin,
+def summary(g):
+    return {"id": g["id"], "name": g["name"], "entries": len(parse_entries(g["text"])), "builtin": g in BUILTIN,
             "source_language": g["source_language"], "target_language": g["target_language"]}
 
 
 def find_glossary(data, glossary_id, writable=False):
-    for g in BUILTIN:
-        if g["id"] == glossary_id:
-            if writable:
-                raise EngineError("内置术语表不能修改，请先复制一份。")
-            return g, True
-    for g in data["glossaries"]:
-        if g["id"] == glossary_id:
-            return g, False
-    raise EngineError("术语表不存在。")
+    g = find(BUILTIN + data["glossaries"], glossary_id, "术语表不存在。")
+    if writable and g in BUILTIN:
+        raise EngineError("内置术语表不能修改，请先复制一份。")
+    return g
 
 
 def new_glossary(data, name, body="", source="", target=""):
@@ -758,116 +654,109 @@ def new_glossary(data, name, body="", source="", target=""):
 
 def a_glossaries(req, root, job):
     data = load_glossaries(root)
-    return {"glossaries": [summary(g, True) for g in BUILTIN] + [summary(g, False) for g in data["glossaries"]],
-            "last_used": data["last_used"]}
+    return {"glossaries": [summary(g) for g in BUILTIN + data["glossaries"]], "last_used": data["last_used"]}
 
 
 def a_glossary_get(req, root, job):
-    g, builtin = find_glossary(load_glossaries(root), req.get("glossary_id"))
-    return {**summary(g, builtin), "text": g["text"]}
+    g = find_glossary(load_glossaries(root), req.get("glossary_id"))
+    return {**summary(g), "text": g["text"]}
 
 
 def a_glossary_create(req, root, job):
     data = load_glossaries(root)
     g = new_glossary(data, text(req, "name") or "新术语表", "", text(req, "source_language"), text(req, "target_language"))
     save_glossaries(root, data)
-    return summary(g, False)
+    return summary(g)
 
 
 def a_glossary_update(req, root, job):
     data = load_glossaries(root)
-    g, _ = find_glossary(data, req.get("glossary_id"), writable=True)
+    g = find_glossary(data, req.get("glossary_id"), writable=True)
     g.update(name=text(req, "name") or g["name"],
-             text=(req.get("text") if isinstance(req.get("text"), str) else g["text"]).replace("\r\n", "\n"),
+             text=(req["text"] if isinstance(req.get("text"), str) else g["text"]).replace("\r\n", "\n"),
              source_language=text(req, "source_language"), target_language=text(req, "target_language"))
     save_glossaries(root, data)
-    return summary(g, False)
+    return summary(g)
 
 
 def a_glossary_duplicate(req, root, job):
     data = load_glossaries(root)
-    g, _ = find_glossary(data, req.get("glossary_id"))
+    g = find_glossary(data, req.get("glossary_id"))
     copy = new_glossary(data, g["name"] + " 副本", g["text"], g["source_language"], g["target_language"])
     save_glossaries(root, data)
-    return summary(copy, False)
+    return summary(copy)
 
 
 def a_glossary_delete(req, root, job):
     data = load_glossaries(root)
-    g, _ = find_glossary(data, req.get("glossary_id"), writable=True)
-    data["glossaries"].remove(g)
+    data["glossaries"].remove(g := find_glossary(data, req.get("glossary_id"), writable=True))
     data["last_used"] = [i for i in data["last_used"] if i != g["id"]]
     save_glossaries(root, data)
     lib = load_library(root)
     for doc in lib["documents"]:
-        doc["glossary_ids"] = [i for i in doc.get("glossary_ids", []) if i != g["id"]]
+        doc["glossary_ids"] = [i for i in doc["glossary_ids"] if i != g["id"]]
     save_library(root, lib)
     return {"deleted": g["id"]}
 
 
 def a_glossary_import(req, root, job):
+    """.csv/.tsv: two columns; .txt: "source = target" or Tab-separated lines."""
     path = text(req, "path")
     ext = os.path.splitext(path)[1].lower()
     if ext not in (".txt", ".csv", ".tsv"):
         raise EngineError("只能导入 .txt、.csv 或 .tsv 文件。")
     try:
         with open(path, encoding="utf-8-sig", errors="replace") as f:
-            raw = f.read()
+            raw = f.read().splitlines()
     except OSError as error:
         raise EngineError(f"无法读取文件：{error.strerror or error}") from error
-    if ext == ".csv":
-        rows = list(csv.reader(raw.splitlines()))
-    elif ext == ".tsv":
-        rows = [line.split("\t") for line in raw.splitlines()]
-    else:
-        rows = [line.partition("=")[::2] if "=" in line else line.split("\t") for line in raw.splitlines()]
+    rows = csv.reader(raw) if ext == ".csv" else [line.partition("=")[::2] if ext == ".txt" and "=" in line
+                                                  else line.split("\t") for line in raw]
     lines = []
     for row in rows:
         cells = [c.strip() for c in row] + [""]
-        if not cells[0] or cells[0].startswith("#") or (not lines and cells[0].lower() in ("source", "term", "原文", "术语")):
-            continue
-        lines.append(f"{cells[0]} = {cells[1]}" if cells[1] else cells[0])
+        if cells[0] and not cells[0].startswith("#") and not (not lines and cells[0].lower() in ("source", "term", "原文", "术语")):
+            lines.append(f"{cells[0]} = {cells[1]}" if cells[1] else cells[0])
     if not lines:
         raise EngineError("文件中没有可导入的术语。")
     data = load_glossaries(root)
     g = new_glossary(data, os.path.splitext(os.path.basename(path))[0], "\n".join(lines))
     save_glossaries(root, data)
-    return summary(g, False)
+    return summary(g)
 
 
 def a_glossary_export(req, root, job):
-    g, _ = find_glossary(load_glossaries(root), req.get("glossary_id"))
+    g = find_glossary(load_glossaries(root), req.get("glossary_id"))
     dest = destination(req, ".txt", ".csv")
+    out = io.StringIO()
     if dest.lower().endswith(".csv"):
-        out = io.StringIO()
-        csv.writer(out, lineterminator="\n").writerows([["source", "target"]] + [list(e) for e in parse_entries(g["text"])])
-        body = out.getvalue()
+        csv.writer(out, lineterminator="\n").writerows([("source", "target")] + parse_entries(g["text"]))
     else:
-        body = g["text"].rstrip("\n") + "\n"
-    write_bytes(dest, body.encode("utf-8"))
+        out.write(g["text"].rstrip("\n") + "\n")
+    write_bytes(dest, out.getvalue().encode("utf-8"))
     return {"path": dest}
 
 
 def a_glossary_add_terms(req, root, job):
+    """glossary_id null creates "<document> 术语"; the glossary is linked to the document."""
     lib = load_library(root)
     rec = get_doc(lib, req.get("document_id"))
     terms = {}
     for term in req.get("terms") or []:
-        source = term.get("source", "").strip() if isinstance(term, dict) else ""
+        source, target = str(term.get("source") or "").strip(), str(term.get("target") or "").strip()
         if source and "=" not in source:
-            target = term.get("target")
-            terms[source.lower()] = f"{source} = {target.strip()}" if isinstance(target, str) and target.strip() else source
+            terms[source.lower()] = f"{source} = {target}" if target else source
     if not terms:
         raise EngineError("没有要加入的术语。")
     data = load_glossaries(root)
     if req.get("glossary_id"):
-        g, _ = find_glossary(data, req.get("glossary_id"), writable=True)
+        g = find_glossary(data, req.get("glossary_id"), writable=True)
     else:
         g = new_glossary(data, os.path.splitext(rec["name"])[0] + " 术语", "", rec["source_language"], rec["target_language"])
     lines = []
     for line in g["text"].split("\n") if g["text"] else []:
-        key = line.partition("=")[0].strip().lower()
-        lines.append(terms.pop(key) if key and not line.lstrip().startswith("#") and key in terms else line)
+        key = "" if line.lstrip().startswith("#") else line.partition("=")[0].strip().lower()
+        lines.append(terms.pop(key) if key in terms else line)
     g["text"] = "\n".join(lines + list(terms.values()))
     data["last_used"] = [g["id"]] + [i for i in data["last_used"] if i != g["id"]]
     save_glossaries(root, data)
@@ -877,50 +766,36 @@ def a_glossary_add_terms(req, root, job):
     return {"glossary_id": g["id"], "entries": len(parse_entries(g["text"]))}
 
 
-def glossary_terms(root, ids, source, target):
-    data = load_glossaries(root)
-    terms = {}
-    for glossary_id in ids:
-        try:
-            g, _ = find_glossary(data, glossary_id)
-        except EngineError:
-            continue
-        if g["source_language"] in ("", source) and g["target_language"] in ("", target):
+def term_replacer(root, ids, source, target):
+    """One pass, longest term first, over the terms of the glossaries whose languages fit."""
+    data, terms = load_glossaries(root), {}
+    for g in BUILTIN + data["glossaries"]:
+        if g["id"] in ids and g["source_language"] in ("", source) and g["target_language"] in ("", target):
             for s, t in parse_entries(g["text"]):
                 terms.setdefault(s.lower(), (s, t))
-    return list(terms.values())
-
-
-def term_replacer(terms):
-    """One pass over the text, longest term first, so a target is never replaced again; "" keeps the source."""
     if not terms:
         return lambda value: value
     edge = lambda c: "[A-Za-z0-9]" if c.isascii() and c.isalnum() else None
     parts = []
-    for source, _ in sorted(terms, key=lambda t: -len(t[0])):
-        before, after = edge(source[0]), edge(source[-1])
-        parts.append((f"(?<!{before})" if before else "") + re.escape(source) + (f"(?!{after})" if after else ""))
+    for s, _ in sorted(terms.values(), key=lambda t: -len(t[0])):
+        before, after = edge(s[0]), edge(s[-1])
+        parts.append((f"(?<!{before})" if before else "") + re.escape(s) + (f"(?!{after})" if after else ""))
     pattern = re.compile("|".join(parts), re.IGNORECASE)
-    lookup = {s.lower(): t for s, t in terms}
-    return lambda value: pattern.sub(lambda m: lookup.get(m.group(0).lower()) or m.group(0), value)
+    return lambda value: pattern.sub(lambda m: terms.get(m.group(0).lower(), ("", ""))[1] or m.group(0), value)
 
 
-# ---------------------------------------------------------------- translation (reading)
+# --- translation (the reading)
 
 def parse_pages(spec, count):
+    """1-based ranges such as "1-5, 8" to sorted 0-based indexes; none means every page."""
     if not isinstance(spec, str) or not spec.strip():
         return list(range(count))
     pages = set()
     for part in re.split(r"[,，;；\s]+", re.sub(r"\s*[-–—~]\s*", "-", spec.strip())):
-        if not part:
-            continue
         match = re.fullmatch(r"(\d+)(?:-(\d+))?", part)
-        if not match:
-            raise EngineError(f"页码范围无效：{part}")
-        first, last = int(match[1]), int(match[2] or match[1])
-        if not 1 <= first <= last <= count:
-            raise EngineError(f"页码超出范围：{part}（共 {count} 页）")
-        pages.update(range(first - 1, last))
+        if not match or not 1 <= int(match[1]) <= int(match[2] or match[1]) <= count:
+            raise EngineError(f"页码范围无效：{part}（共 {count} 页）")
+        pages.update(range(int(match[1]) - 1, int(match[2] or match[1])))
     return sorted(pages)
 
 
@@ -929,15 +804,10 @@ def same_row(a, b):
 
 
 def page_blocks(page, tables):
-    """Text blocks of a page in displayed-page coordinates, with a plain guess at headings and table cells:
-    lines or short blocks that sit side by side on one row are cells."""
-    view = page.rotation_matrix
+    """Text blocks in displayed-page coordinates; lines or short blocks side by side on one row are table cells."""
     items = []
     for b in page.get_text("dict")["blocks"]:
-        if b["type"] == 1:
-            items.append({"bbox": b["bbox"], "kind": "figure"})
-            continue
-        lines = [l for l in b["lines"] if any(s["text"].strip() for s in l["spans"])]
+        lines = [l for l in b.get("lines", ()) if any(s["text"].strip() for s in l["spans"])]
         row = any(same_row(l["bbox"], m["bbox"]) for l in lines for m in lines if l is not m)
         for bbox, group in [(l["bbox"], [l]) for l in lines] if row else [(b["bbox"], lines)] if lines else []:
             spans = [s for l in group for s in l["spans"] if s["text"].strip()]
@@ -957,25 +827,20 @@ def page_blocks(page, tables):
             item["kind"] = "heading"
     blocks = []
     for n, item in enumerate(items, 1):
-        bbox = [round(v, 2) for v in fitz.Rect(item["bbox"]) * view]
-        block = {"id": f"p{page.number + 1}-b{n}", "bbox": bbox, "kind": item["kind"], "sourceType": item["kind"],
-                 "status": "preserved", "sourceText": item.get("text", ""), "translatedText": "",
-                 "translatedTemplate": "", "inlineMath": [], "error": "", "model": "",
-                 "backgroundColor": [255, 255, 255], "foregroundColor": [0, 0, 0], "firstLineIndent": 0,
-                 "sourceFontSize": round(item.get("size", 0), 2), "sourceBold": item.get("bold", False)}
-        if item["kind"] != "figure":
-            color = item["color"]
-            block.update(foregroundColor=[color >> 16 & 255, color >> 8 & 255, color & 255],
-                         firstLineIndent=round(item["indent"], 2))
-            if item["kind"] == "table_cell":
-                block["kind"] = "text" if tables else "table"
-            else:
-                block["sourceType"] = "heading" if item["kind"] == "heading" else "paragraph"
-        blocks.append(block)
+        kind, color = item["kind"], item["color"]
+        blocks.append({"id": f"p{page.number + 1}-b{n}", "bbox": [round(v, 2) for v in fitz.Rect(item["bbox"]) * page.rotation_matrix],
+                       "kind": {"table_cell": "text" if tables else "table"}.get(kind, kind),
+                       "sourceType": {"text": "paragraph"}.get(kind, kind), "status": "preserved",
+                       "sourceText": item["text"], "translatedText": "", "translatedTemplate": "", "inlineMath": [],
+                       "error": "", "model": "", "backgroundColor": [255, 255, 255],
+                       "foregroundColor": [color >> 16 & 255, color >> 8 & 255, color & 255],
+                       "firstLineIndent": round(item["indent"], 2), "sourceFontSize": round(item["size"], 2),
+                       "sourceBold": item["bold"]})
     return blocks
 
 
 def translate_block(block, replace_terms, target, model):
+    """Untranslated tables stay "preserved" source regions."""
     if block["kind"] in ("text", "heading") and block["sourceText"]:
         block.update(status="translated", model=model, error="",
                      translatedText=f"[{target}] {replace_terms(block['sourceText'])}")
@@ -983,21 +848,17 @@ def translate_block(block, replace_terms, target, model):
 
 
 def a_translate(req, root, job):
-    lib = load_library(root)
-    rec = get_doc(lib, req.get("document_id"))
-    if rec.get("trashed"):
+    """Builds, appends to or retries blocks of the reading, saving it after every page."""
+    rec = doc_of(root, req)
+    if rec["trashed"]:
         raise EngineError("回收站中的文档不能翻译，请先恢复。")
-    profiles = load_profiles(root)
-    profile = next((p for p in profiles["profiles"] if p["id"] == req.get("service_id")), None)
-    if profile is None:
-        raise EngineError("所选翻译服务不存在，请重新选择。" if profiles["profiles"] else "请先配置翻译服务。")
-    reading_file = doc_file(root, rec["id"], "reading.json")
-    reading = read_json(reading_file, None) if rec.get("reading_path") else None
+    profiles = load_profiles(root)["profiles"]
+    profile = find(profiles, req.get("service_id"), "所选翻译服务不存在，请重新选择。" if profiles else "请先配置翻译服务。")
+    reading_file, reading = doc_file(root, rec["id"], "reading.json"), reading_of(rec)
     retry_ids, retry_terms = set(strings(req.get("retryBlockIds"))), [fold(t) for t in strings(req.get("retry_terms"))]
-    glossary_ids = strings(req.get("glossary_ids")) if isinstance(req.get("glossary_ids"), list) else rec["glossary_ids"]
-    retrying = bool(retry_ids or retry_terms)
+    glossary_ids = strings(req["glossary_ids"]) if isinstance(req.get("glossary_ids"), list) else rec["glossary_ids"]
     wanted = lambda b: b["id"] in retry_ids or any(t in fold(b["sourceText"]) for t in retry_terms)
-    if retrying:
+    if retrying := bool(retry_ids or retry_terms):  # retries keep the reading's own languages and table setting
         if not reading:
             raise EngineError("还没有阅读稿，无法重试。")
         source, target, tables = reading["source_language"], reading["target_language"], reading["translate_tables"]
@@ -1007,17 +868,14 @@ def a_translate(req, root, job):
         target = text(req, "targetLanguage") or rec["target_language"]
         tables = req.get("translateTables") is not False
         todo = parse_pages(req.get("pages"), rec["page_count"])
-        if req.get("append") and reading:
-            if (reading["source_language"], reading["target_language"]) != (source, target):
-                raise EngineError("追加的页面必须与现有阅读稿使用相同的语言。")
-        else:
-            reading = None
-        reading = reading or {"source_language": source, "target_language": target, "pages": {}}
+        if not (req.get("append") and reading):
+            reading = {"source_language": source, "target_language": target, "pages": {}}
+        elif (reading["source_language"], reading["target_language"]) != (source, target):
+            raise EngineError("追加的页面必须与现有阅读稿使用相同的语言。")
     reading.update(translate_tables=tables, service_id=profile["id"], model=profile["model"], glossary_ids=glossary_ids)
-    replace_terms = term_replacer(glossary_terms(root, glossary_ids, source, target))
-    previous = rec["status"]
+    replace_terms = term_replacer(root, glossary_ids, source, target)
+    previous, done = rec["status"], 0
     change_doc(root, rec["id"], status="running")
-    done = 0
 
     def finish(status):
         fields = {"status": status}
@@ -1025,58 +883,51 @@ def a_translate(req, root, job):
             fields.update(reading_path=reading_file, reading_source_language=source, reading_target_language=target,
                           reading_pages=sorted(int(k) + 1 for k in reading["pages"]), reading_translate_tables=tables,
                           glossary_ids=glossary_ids, translation_service_id=profile["id"])
-            if not retrying:
-                fields.update(source_language=source, target_language=target)
+            fields.update({} if retrying else {"source_language": source, "target_language": target})
         return change_doc(root, rec["id"], **fields)
 
     try:
-        job.stage(f"正在翻译 {len(todo)} 页…" if todo else "没有需要翻译的段落。")
+        job.stage(f"正在翻译 {len(todo)} 页…" if todo else "没有需要重译的段落。")
         with fitz.open(rec["input_path"]) as pdf:
             for n, index in enumerate(todo, 1):
                 job.check()
                 if retrying:
-                    for block in reading["pages"][str(index)]["blocks"]:
-                        if wanted(block):
-                            translate_block(block, replace_terms, target, profile["model"])
+                    for block in filter(wanted, reading["pages"][str(index)]["blocks"]):
+                        translate_block(block, replace_terms, target, profile["model"])
                 else:
                     blocks = [translate_block(b, replace_terms, target, profile["model"]) for b in page_blocks(pdf[index], tables)]
                     reading["pages"][str(index)] = {"page_status": "translated", "blocks": blocks}
-                reading["updated_at"] = time.time()
                 write_json(reading_file, reading)
                 done += 1
                 job.progress(n / len(todo), f"已{'重译' if retrying else '翻译'}第 {index + 1} 页（{n}/{len(todo)}）")
-    except Cancelled:
-        finish("partial" if done else previous)
-        raise
-    except Exception:
-        finish("partial" if done else ("failed" if not previous else previous))
+    except Exception as error:  # cancelled or failed: what was done stays as a partial reading
+        finish("partial" if done else previous or ("cancelled" if isinstance(error, Cancelled) else "failed"))
         raise
     if glossary_ids:
         data = load_glossaries(root)
         data["last_used"] = glossary_ids
         save_glossaries(root, data)
-    status = previous if retrying and previous in ("completed", "partial") else "completed"
-    return {"document": finish(status), "message": "翻译完成"}
+    return {"document": finish(previous if retrying and previous in ("completed", "partial") else "completed"),
+            "message": "翻译完成"}
 
 
 def a_reading_page(req, root, job):
-    rec = get_doc(load_library(root), req.get("document_id"))
+    rec = doc_of(root, req)
     index = integer(req, "page")
     if not 0 <= index < rec["page_count"]:
         raise EngineError(f"页码超出范围：{index}")
-    reading = read_json(rec["reading_path"], None) if rec.get("reading_path") else None
-    page = (reading or {}).get("pages", {}).get(str(index))
-    return {"page": index, "page_status": page["page_status"] if page else "not_selected", "error": "",
-            "decorations_error": "", "backgroundImage": "", "decorationsImage": "", "blocks": page["blocks"] if page else []}
+    page = (reading_of(rec) or {}).get("pages", {}).get(str(index)) or {"page_status": "not_selected", "blocks": []}
+    # no backgroundBlocks: without a background image the client then places every block itself
+    return {"page": index, "page_status": page["page_status"], "blocks": page["blocks"], "error": "",
+            "decorations_error": "", "backgroundImage": "", "decorationsImage": ""}
 
 
 def wrap(value, size, width):
-    """Greedy line wrap; Latin-1 words are set in Helvetica, every other character in the CJK font."""
+    """Greedy wrap; Latin-1 words in Helvetica, other characters in the CJK font."""
     font = lambda run: "helv" if run[0] <= "\xff" else "china-s"
     measure = lambda run: fitz.get_text_length(run, fontname=font(run), fontsize=size)
     lines, line, x = [], [], 0.0
     for unit in re.findall(r"[!-\xff]+ *|[^\x00-\xff] *| +", " ".join(value.split())):
-        w = measure(unit)
         if line and x + measure(unit.rstrip() or unit) > width:
             lines.append(line)
             line, x = [], 0.0
@@ -1084,47 +935,43 @@ def wrap(value, size, width):
             line[-1] += unit
         else:
             line.append(unit)
-        x += w
+        x += measure(unit)
     return [[(run, font(run), measure(run)) for run in line] for line in lines + [line]]
 
 
 def draw_translation(page, blocks):
-    """White out each translated block and set its translation inside, shrinking the type until it fits."""
+    """Each translated block over white, the type shrunk until it fits."""
     for block in blocks:
-        if block["status"] != "translated" or not block["translatedText"].strip():
+        if block["status"] != "translated":
             continue
         rect = fitz.Rect(block["bbox"]) * page.derotation_matrix  # drawn along the original text direction
         page.draw_rect(rect, color=None, fill=(1, 1, 1))
         size = max(block["sourceFontSize"] or 10, 4.5)
-        while (len(lines := wrap(block["translatedText"], size, rect.width)) * size * 1.2 > rect.height + size * 0.3
-               and size > 4):
+        while len(lines := wrap(block["translatedText"], size, rect.width)) * size * 1.2 > rect.height + size * 0.3 and size > 4:
             size -= 0.5
-        y = rect.y0 + size
-        for line in lines:
+        for row, line in enumerate(lines):
             x = rect.x0
             for run, font, width in line:
-                page.insert_text((x, y), run, fontname=font, fontsize=size,
+                page.insert_text((x, rect.y0 + size * (1 + 1.2 * row)), run, fontname=font, fontsize=size,
                                  color=tuple(c / 255 for c in block["foregroundColor"]))
                 x += width
-            y += size * 1.2
 
 
 def a_export_reading(req, root, job):
-    rec = get_doc(load_library(root), req.get("document_id"))
-    kind = req.get("kind")
-    if kind not in ("translated", "bilingual"):
-        raise EngineError(f"不支持的导出类型：{kind}")
+    """bilingual: each translated page follows its original."""
+    rec = doc_of(root, req)
+    if req.get("kind") not in ("translated", "bilingual"):
+        raise EngineError(f"不支持的导出类型：{req.get('kind')}")
     dest = destination(req, ".pdf")
-    reading = read_json(rec["reading_path"], None) if rec.get("reading_path") else None
+    reading = reading_of(rec)
     if not reading or not reading["pages"]:
         raise EngineError("该文档还没有译文，请先翻译。")
     with fitz.open(rec["input_path"]) as source, fitz.open() as out:
         for index in range(source.page_count):
             job.check()
             out.insert_pdf(source, from_page=index, to_page=index)
-            page = reading["pages"].get(str(index))
-            if page:
-                if kind == "bilingual":
+            if page := reading["pages"].get(str(index)):
+                if req["kind"] == "bilingual":
                     out.insert_pdf(source, from_page=index, to_page=index)
                 draw_translation(out[-1], page["blocks"])
             job.progress((index + 1) / source.page_count, f"正在导出第 {index + 1}/{source.page_count} 页")
@@ -1132,41 +979,31 @@ def a_export_reading(req, root, job):
     return {"outputPath": dest, "message": f"已导出：{dest}"}
 
 
-# ---------------------------------------------------------------- term suggestions and assistant
-
-WORD = re.compile(r"[A-Za-z][A-Za-z0-9\-]*")
-
+# --- term suggestions and assistant
 
 def candidates(body):
-    """Acronyms, runs of 2-4 capitalised words and pairs of longer lower-case words, per sentence."""
+    """Acronyms, runs of 2-4 capitalised words, pairs of longer lower-case words."""
     for sentence in re.split(r"[.!?;:,()\[\]{}\"“”]+", " ".join(body.split())):
-        words = WORD.findall(sentence)
-        run = []
+        words, run = re.findall(r"[A-Za-z][A-Za-z0-9\-]*", sentence), []
         for word in words + [""]:
-            if word and word[0].isupper() and word.lower() not in STOP:
+            if word[:1].isupper() and word.lower() not in STOP:
                 run.append(word)
                 continue
             if 2 <= len(run) <= 4:
                 yield " ".join(run)
             run = []
-        for word in words:
-            if 2 <= len(word) <= 8 and word.isupper():
-                yield word
+        yield from (w for w in words if 2 <= len(w) <= 8 and w.isupper())
         for a, b in zip(words, words[1:]):
-            if a.islower() and b.islower() and len(a) > 3 and len(b) > 3 and a not in STOP and b not in STOP:
+            if a.islower() and b.islower() and min(len(a), len(b)) > 3 and a not in STOP and b not in STOP:
                 yield f"{a} {b}"
 
 
 def a_suggest_terms(req, root, job):
-    lib = load_library(root)
-    rec = get_doc(lib, req.get("document_id"))
+    """Frequent terms not yet in the glossary (without one: in the document's glossaries)."""
+    rec = doc_of(root, req)
     data = load_glossaries(root)
-    known = set()
-    for glossary_id in [req["glossary_id"]] if req.get("glossary_id") else rec["glossary_ids"]:
-        try:
-            known.update(s.lower() for s, _ in parse_entries(find_glossary(data, glossary_id)[0]["text"]))
-        except EngineError:
-            continue
+    ids = [req["glossary_id"]] if req.get("glossary_id") else rec["glossary_ids"]
+    known = {s.lower() for g in BUILTIN + data["glossaries"] if g["id"] in ids for s, _ in parse_entries(g["text"])}
     counts, shown = Counter(), {}
     with fitz.open(rec["input_path"]) as pdf:
         total = pdf.page_count
@@ -1188,45 +1025,41 @@ def words_of(value):
 
 
 def a_ask(req, root, job):
-    rec = get_doc(load_library(root), req.get("document_id"))
+    """The document's sentences sharing most words with the question and selection."""
+    rec = doc_of(root, req)
     question, selected = text(req, "question"), text(req, "selected_text")
     if not question:
         raise EngineError("请输入问题。")
-    current = req.get("page") if isinstance(req.get("page"), int) else -1
+    current = req["page"] if isinstance(req.get("page"), int) else -1
+    asked, context, scored = words_of(question), words_of(selected), []
     job.stage("正在读取文档…")
-    passages = []
     with fitz.open(rec["input_path"]) as pdf:
         for page in pdf:
             job.check()
             for sentence in re.split(r"(?<=[.!?。！？])\s+", " ".join(page.get_text("text").split())):
-                if len(sentence) >= 12:
-                    passages.append((page.number, sentence[:500]))
+                words = words_of(sentence)
+                if len(sentence) >= 12 and (asked & words or context & words):
+                    score = len(asked & words) + 0.3 * len(context & words) + (0.5 if page.number == current else 0)
+                    scored.append((score, page.number, sentence[:500]))
             job.progress((page.number + 1) / pdf.page_count * 0.9, f"正在查找相关段落（第 {page.number + 1}/{pdf.page_count} 页）")
-    asked, context = words_of(question), words_of(selected)
-    scored = []
-    for index, sentence in passages:
-        words = words_of(sentence)
-        if asked & words or context & words:
-            scored.append((len(asked & words) + 0.3 * len(context & words) + (0.5 if index == current else 0), index, sentence))
     top = sorted(scored, key=lambda s: (-s[0], s[1]))[:3]
     job.stage("正在整理回答…")
-    if top:
-        lines = ["根据文档内容，与问题最相关的段落是："] + [f"{n}. 第 {i + 1} 页：“{s}”" for n, (_, i, s) in enumerate(top, 1)]
-    else:
+    lines = ["根据文档内容，与问题最相关的段落是："] + [f"{n}. 第 {i + 1} 页：“{s}”" for n, (_, i, s) in enumerate(top, 1)]
+    if not top:
         lines = ["文档中没有找到与问题直接相关的段落。"]
         if selected:
-            where = req.get("selection_page") if isinstance(req.get("selection_page"), int) else current
+            where = req["selection_page"] if isinstance(req.get("selection_page"), int) else current
             lines.append(f"你选中的文字（第 {where + 1} 页）：“{selected[:300]}”")
     return {"answer": "\n".join(lines), "citations": [{"page": i, "text": s} for _, i, s in top]}
 
 
 def a_load_chat(req, root, job):
-    rec = get_doc(load_library(root), req.get("document_id"))
+    rec = doc_of(root, req)
     return {"messages": read_json(doc_file(root, rec["id"], "chat.json"), [])}
 
 
 def a_save_chat(req, root, job):
-    rec = get_doc(load_library(root), req.get("document_id"))
+    rec = doc_of(root, req)
     messages = req.get("messages")
     if not isinstance(messages, list) or not all(
             isinstance(m, dict) and m.get("role") in ("user", "assistant") and isinstance(m.get("text"), str) for m in messages):
@@ -1235,7 +1068,7 @@ def a_save_chat(req, root, job):
     return {"saved": True}
 
 
-# ---------------------------------------------------------------- literature (OpenAlex / Sci-Hub)
+# --- literature (OpenAlex, Sci-Hub)
 
 def load_settings(root):
     return read_json(os.path.join(root, "settings.json"), {})
@@ -1246,82 +1079,71 @@ def key_file(root):
 
 
 def http_get(url):
-    if not re.match(r"https?://", url, re.I):
+    if not web(url):
         raise ValueError("只支持 http 或 https 地址")
-    return urllib.request.urlopen(urllib.request.Request(url, headers=HEADERS), timeout=TIMEOUT)
+    request = urllib.request.Request(url, headers={"User-Agent": "PageBridge/1.0 (engine stand-in)"})
+    return urllib.request.urlopen(request, timeout=TIMEOUT)
 
 
 def net_error(prefix, error):
     if isinstance(error, urllib.error.HTTPError):
         return EngineError(f"{prefix}：服务器返回 HTTP {error.code}。")
-    if isinstance(error, TimeoutError) or "timed out" in str(error):
-        return EngineError(f"{prefix}：连接超时（{TIMEOUT} 秒）。")
     return EngineError(f"{prefix}：{getattr(error, 'reason', None) or error}")
 
 
-def fetch_to(url, target, job):
+def fetch_pdf(url, target, job):
+    """Downloads url into target (through target.part); returns (is it a PDF, final URL after redirects)."""
     part = target + ".part"
     os.makedirs(os.path.dirname(target), exist_ok=True)
+    remove(target)
     try:
         with http_get(url) as response, open(part, "wb") as out:
-            received = 0
             while chunk := response.read(65536):
                 job.check()
-                received += len(chunk)
-                if received > MAX_DOWNLOAD:
+                if out.tell() + len(chunk) > 200 * 1024 * 1024:
                     raise EngineError("文件超过 200 MB，已停止下载。")
                 out.write(chunk)
-            final = response.geturl()
         replace(part, target)
-        return final
     finally:
         remove(part)
-
-
-def is_pdf(path):
-    with open(path, "rb") as f:
-        return b"%PDF" in f.read(1024)
+    with open(target, "rb") as f:
+        return b"%PDF" in f.read(1024), response.geturl()
 
 
 def embedded_pdf(path, base):
+    """The PDF a Sci-Hub page embeds (iframe/embed) or links to (.pdf)."""
     with open(path, "rb") as f:
         page = f.read(5 * 1024 * 1024).decode("utf-8", "replace")
     match = re.search(r"<(?:iframe|embed)\b[^>]*?\bsrc\s*=\s*[\"']([^\"']+)[\"']", page, re.I) or \
         re.search(r"href\s*=\s*[\"']([^\"']+?\.pdf(?:[?#][^\"']*)?)[\"']", page, re.I)
     link = urllib.parse.urljoin(base, html.unescape(match[1])) if match else ""
-    return link if re.match(r"https?://", link) else ""
+    return link if web(link) else ""
 
 
-def literature_settings(root):
+def a_literature_settings(req, root, job):
     settings = load_settings(root)
     return {"source": settings.get("literature_source", "sciHub"),
             "scihub_base_url": settings.get("scihub_base_url", "https://sci-hub.ru"),
             "openalex_has_key": os.path.isfile(key_file(root)), "credential_storage": "本机文件"}
 
 
-def a_literature_settings(req, root, job):
-    return literature_settings(root)
-
-
 def a_literature_save_settings(req, root, job):
-    source = req.get("source")
-    if source not in ("sciHub", "openAccess"):
-        raise EngineError("不支持的文献来源。")
     base = text(req, "scihub_base_url").rstrip("/") or "https://sci-hub.ru"
+    if req.get("source") not in ("sciHub", "openAccess"):
+        raise EngineError("不支持的文献来源。")
     if not re.match(r"https?://[^/\s]+\S*$", base):
         raise EngineError("Sci-Hub 地址必须以 http:// 或 https:// 开头。")
     settings = load_settings(root)
-    settings.update(literature_source=source, scihub_base_url=base)
+    settings.update(literature_source=req["source"], scihub_base_url=base)
     write_json(os.path.join(root, "settings.json"), settings)
-    if isinstance(req.get("openalex_api_key"), str):
+    if isinstance(req.get("openalex_api_key"), str):  # omitted keeps the stored key, "" clears it
         key = req["openalex_api_key"].strip()
         write_bytes(key_file(root), key.encode("utf-8")) if key else remove(key_file(root))
-    return literature_settings(root)
+    return a_literature_settings(req, root, job)
 
 
 def map_work(work):
-    primary = work.get("primary_location") or {}
-    best = work.get("best_oa_location") or {}
+    primary, best = work.get("primary_location") or {}, work.get("best_oa_location") or {}
     doi = re.sub(r"^https?://(dx\.)?doi\.org/", "", work.get("doi") or "", flags=re.I)
     return {"id": work.get("id") or "", "title": work.get("title") or work.get("display_name") or "",
             "authors": [(a.get("author") or {}).get("display_name", "") for a in work.get("authorships") or []],
@@ -1331,10 +1153,9 @@ def map_work(work):
 
 
 def a_literature_search(req, root, job):
-    query = text(req, "query")[:1000]
+    query, page = text(req, "query")[:1000], max(integer(req, "page", 1), 1)
     if not query:
         raise EngineError("请输入检索词。")
-    page = max(integer(req, "page", 1), 1)
     params = {"search": query, "page": page, "per-page": 20}
     if req.get("open_access_only"):
         params["filter"] = "is_oa:true"
@@ -1348,58 +1169,52 @@ def a_literature_search(req, root, job):
     except NET_ERRORS as error:
         raise net_error("文献检索失败", error) from error
     count = (data.get("meta") or {}).get("count") or 0
-    return {"works": [map_work(w) for w in data.get("results") or []], "has_more": page * 20 < count, "count": count}
+    return {"works": [map_work(w) for w in data.get("results") or []], "has_more": page * 20 < count}
 
 
-def operation_file(req):
+def download_target(root, req):
     try:
-        return str(uuid.UUID(str(req.get("operation_id"))))
+        return os.path.join(root, "downloads", str(uuid.UUID(str(req.get("operation_id")))) + ".pdf")
     except ValueError as error:
         raise EngineError("下载操作编号无效。") from error
 
 
 def a_literature_open(req, root, job):
-    work = req.get("work")
-    if not isinstance(work, dict):
-        raise EngineError("缺少文献信息。")
-    target = os.path.join(root, "downloads", operation_file(req) + ".pdf")
-    source = req.get("source") or literature_settings(root)["source"]
+    """Imports the work's PDF; a Sci-Hub page without one asks for the in-app browser."""
+    work = req.get("work") if isinstance(req.get("work"), dict) else {}
+    target = download_target(root, req)
     browser = {"requires_browser": True, "can_try_open_access": bool(work.get("pdf_url")),
                "message": "Sci-Hub 没有直接返回 PDF，请在内置浏览器中完成验证或下载。"}
-    if source == "openAccess":
+    if (req.get("source") or a_literature_settings(req, root, job)["source"]) == "openAccess":
         if not work.get("pdf_url"):
             raise EngineError("这篇文献没有公开的 PDF。")
         job.stage("正在下载公开 PDF…")
         try:
-            fetch_to(work["pdf_url"], target, job)
+            found, _ = fetch_pdf(work["pdf_url"], target, job)
         except NET_ERRORS as error:
             raise net_error("下载公开 PDF 失败", error) from error
-        if not is_pdf(target):
+        if not found:
             remove(target)
             raise EngineError("公开链接返回的不是 PDF 文件，请打开原文页面查看。")
     else:
+        base = text(req, "scihub_base_url").rstrip("/") or a_literature_settings(req, root, job)["scihub_base_url"]
         doi = (work.get("doi") or "").strip()
-        base = text(req, "scihub_base_url").rstrip("/") or literature_settings(root)["scihub_base_url"]
-        page_url = text(req, "resolved_url") or (f"{base}/{doi}" if doi else "")
+        browser["page_url"] = page_url = text(req, "resolved_url") or (f"{base}/{doi}" if doi else "")
         if not page_url:
             raise EngineError("这篇文献没有 DOI，无法通过 Sci-Hub 获取。")
         job.stage("正在连接 Sci-Hub…")
         try:
-            final = fetch_to(page_url, target, job)
-            if not is_pdf(target):
-                link = embedded_pdf(target, final)
-                remove(target)
-                if not link:
-                    return {**browser, "page_url": page_url}
+            found, final = fetch_pdf(page_url, target, job)
+            if not found and (link := embedded_pdf(target, final)):
                 job.stage("正在下载 PDF…")
-                fetch_to(link, target, job)
-                if not is_pdf(target):
-                    remove(target)
-                    return {**browser, "page_url": page_url}
-        except urllib.error.HTTPError:
-            return {**browser, "page_url": page_url}
+                found, _ = fetch_pdf(link, target, job)
+        except urllib.error.HTTPError:  # Sci-Hub answers challenges and blocks with error pages
+            found = False
         except NET_ERRORS as error:
             raise net_error("无法连接 Sci-Hub", error) from error
+        if not found:
+            remove(target)
+            return browser
     job.stage("正在导入文档…")
     title = " ".join(re.sub(r'[\\/:*?"<>|]+', " ", work.get("title") or work.get("doi") or "文献").split())[:120]
     try:
@@ -1410,15 +1225,19 @@ def a_literature_open(req, root, job):
 
 
 def a_literature_cleanup(req, root, job):
-    target = os.path.join(root, "downloads", operation_file(req) + ".pdf")
-    removed = remove(target + ".part")
-    return {"removed": remove(target) or removed}
+    target = download_target(root, req)
+    return {"removed": any([remove(target + ".part"), remove(target)])}
 
 
-# ---------------------------------------------------------------- updates
+# --- updates
+# The state lives in updates/state.json; a download runs on a thread of the local session. Every snapshot answers
+# both client families: state/received/total/update and phase/release_name/download_bytes/downloaded_bytes/progress.
 
 UPDATE_LOCK = threading.Lock()
-DOWNLOAD = {"thread": None, "stop": None, "root": None}
+DOWNLOAD = {"thread": None, "stop": None}
+PHASES = {"ready": "downloaded", "error": "failed", "unsupported": "failed"}
+GUIDANCE = {"error": "请检查网络连接或更新源后重试。", "unsupported": "请先升级 Windows 再安装此更新。",
+            "ready": "安装时 PageBridge 会关闭并启动安装程序。"}
 
 
 def state_file(root):
@@ -1429,40 +1248,42 @@ def installer_path(root, update):
     return os.path.join(root, "updates", f"PageBridge-{update['version']}-{update['sha256'][:16]}-setup.exe")
 
 
-def downloading_here(root):
-    return DOWNLOAD["root"] == root and DOWNLOAD["thread"] is not None and DOWNLOAD["thread"].is_alive()
+def save_state(root, base, **fields):
+    write_json(state_file(root), state := {"received": 0, "error": "", **base, **fields})
+    return state
+
+
+def downloading_here():
+    return DOWNLOAD["thread"] is not None and DOWNLOAD["thread"].is_alive()
 
 
 def update_state(root):
-    """The saved state; a download whose thread is gone (the session that ran it ended) becomes an error."""
+    """A download whose thread is gone (its session ended) becomes an error."""
     state = read_json(state_file(root), {"state": "idle"})
-    if state["state"] == "downloading" and not downloading_here(root):
+    if state["state"] == "downloading" and not downloading_here():
         remove(installer_path(root, state["update"]) + ".part")
-        state = {**state, "state": "error", "received": 0, "error": "下载已中断，请重新下载。"}
-        write_json(state_file(root), state)
+        state = save_state(root, state, state="error", received=0, error="下载已中断，请重新下载。")
     return state
 
 
 def snapshot(state):
-    u = state.get("update") or {}
-    current = state.get("state", "idle")
+    u, current = state.get("update") or {}, state["state"]
     received, total = state.get("received", 0), state.get("total", 0)
     return {"state": current, "received": received, "total": total, "error": state.get("error", ""),
-            "update": {"version": u["version"], "build": u["build"], "bytes": u["bytes"],
-                       "minWindowsBuild": u.get("minWindowsBuild"), "releaseNotesURL": u.get("releaseNotesURL", "")} if u else None,
-            "phase": {"ready": "downloaded", "error": "failed", "unsupported": "failed"}.get(current, current),
-            "release_name": u.get("release_name", ""), "download_bytes": u.get("bytes", 0), "downloaded_bytes": received,
+            "update": {k: u.get(k) for k in ("version", "build", "bytes", "minWindowsBuild", "releaseNotesURL")} if u else None,
+            "phase": PHASES.get(current, current), "release_name": u.get("release_name", ""),
+            "download_bytes": u.get("bytes", 0), "downloaded_bytes": received,
             "progress": round(received * 100 / total, 1) if total else 0, "notes_url": u.get("notes_url", ""),
-            "action_guidance": {"error": "请检查网络连接或更新源后重试。", "unsupported": "请先升级 Windows 再安装此更新。",
-                                "ready": "安装时 PageBridge 会关闭并启动安装程序。"}.get(current, "")}
+            "action_guidance": GUIDANCE.get(current, "")}
 
 
 def read_feed(root):
+    """PAGEBRIDGE_UPDATE_FEED or settings "update_feed": a JSON file path or URL."""
     location = os.environ.get("PAGEBRIDGE_UPDATE_FEED") or load_settings(root).get("update_feed") or ""
     if not location:
         return None
     try:
-        if re.match(r"https?://", location, re.I):
+        if web(location):
             with http_get(location) as response:
                 feed = json.loads(response.read(1024 * 1024).decode("utf-8"))
         else:
@@ -1470,20 +1291,17 @@ def read_feed(root):
                 feed = json.load(f)
     except NET_ERRORS as error:
         raise net_error("无法读取更新信息", error) from error
-    if not isinstance(feed, dict) or not re.fullmatch(r"[0-9A-Za-z._-]+", str(feed.get("version", ""))) \
-            or not isinstance(feed.get("build"), int) or not isinstance(feed.get("bytes"), int) \
-            or not 1 <= feed["bytes"] <= 2 ** 31 or not re.fullmatch(r"[0-9a-fA-F]{64}", str(feed.get("sha256", ""))) \
-            or not isinstance(feed.get("installer"), str) or not feed["installer"]:
+    if not (isinstance(feed, dict) and re.fullmatch(r"[0-9A-Za-z._-]+", str(feed.get("version", "")))
+            and type(feed.get("build")) is int and type(feed.get("bytes")) is int and 0 < feed["bytes"] <= 2 ** 31
+            and re.fullmatch(r"[0-9a-fA-F]{64}", str(feed.get("sha256", ""))) and isinstance(feed.get("installer"), str)):
         raise EngineError("更新信息无效：需要 version、build、bytes、sha256 和 installer。")
-    installer = feed["installer"]
-    if not re.match(r"https?://", installer, re.I):
-        installer = urllib.parse.urljoin(location, installer) if re.match(r"https?://", location, re.I) \
+    installer, notes = feed["installer"], feed.get("notes_url") or feed.get("releaseNotesURL") or ""
+    if not web(installer):  # relative to the feed
+        installer = urllib.parse.urljoin(location, installer) if web(location) \
             else os.path.join(os.path.dirname(os.path.abspath(location)), installer)
-    notes = feed.get("notes_url") or feed.get("releaseNotesURL") or ""
-    return {"version": str(feed["version"]), "build": feed["build"], "bytes": feed["bytes"], "sha256": feed["sha256"].lower(),
-            "installer": installer, "release_name": feed.get("release_name") or f"PageBridge {feed['version']}",
-            "notes_url": notes, "releaseNotesURL": feed.get("releaseNotesURL") or notes,
-            "minWindowsBuild": feed.get("minWindowsBuild")}
+    return {**feed, "installer": installer, "sha256": feed["sha256"].lower(), "notes_url": notes,
+            "release_name": feed.get("release_name") or f"PageBridge {feed['version']}",
+            "releaseNotesURL": feed.get("releaseNotesURL") or notes, "minWindowsBuild": feed.get("minWindowsBuild")}
 
 
 def a_update_status(req, root, job):
@@ -1492,62 +1310,57 @@ def a_update_status(req, root, job):
 
 
 def a_update_check(req, root, job):
+    """An update has a build above settings "installed_build" (default 1)."""
     with UPDATE_LOCK:
         state = update_state(root)
     if state["state"] == "downloading":
         return snapshot(state)
     try:
         feed = read_feed(root)
+        minimum = feed and feed["minWindowsBuild"]
         if feed is None or feed["build"] <= load_settings(root).get("installed_build", 1):
             state = {"state": "current"}
-        elif sys.platform == "win32" and isinstance(feed["minWindowsBuild"], int) \
-                and sys.getwindowsversion().build < feed["minWindowsBuild"]:
-            state = {"state": "unsupported", "update": feed, "error": f"此更新需要 Windows 版本 {feed['minWindowsBuild']} 或更高。"}
-        elif state["state"] == "ready" and state["update"] == feed and os.path.isfile(installer_path(root, feed)):
-            pass
-        else:
-            state = {"state": "available", "update": feed, "received": 0, "total": feed["bytes"]}
+        elif sys.platform == "win32" and isinstance(minimum, int) and sys.getwindowsversion().build < minimum:
+            state = {"state": "unsupported", "update": feed, "error": f"此更新需要 Windows 版本 {minimum} 或更高。"}
+        elif not (state["state"] == "ready" and state["update"] == feed and os.path.isfile(installer_path(root, feed))):
+            state = {"state": "available", "update": feed, "total": feed["bytes"]}
     except EngineError as error:
         state = {"state": "error", "error": str(error)}
     with UPDATE_LOCK:
-        if not downloading_here(root):
-            write_json(state_file(root), state)
-        return snapshot(update_state(root))
+        return snapshot(update_state(root) if downloading_here() else save_state(root, state))
 
 
 def download_update(root, update, stop):
-    path = installer_path(root, update)
-    part, digest, received, saved = path + ".part", hashlib.sha256(), 0, 0.0
+    path, digest, received, saved = installer_path(root, update), hashlib.sha256(), 0, 0.0
 
     def save(**fields):
         with UPDATE_LOCK:
             if not stop.is_set():
-                write_json(state_file(root), {"update": update, "total": update["bytes"], "received": received, **fields})
+                save_state(root, {"update": update, "total": update["bytes"]}, received=received, **fields)
 
     try:
-        source = http_get(update["installer"]) if re.match(r"https?://", update["installer"], re.I) else open(update["installer"], "rb")
-        with source, open(part, "wb") as out:
+        source = http_get(update["installer"]) if web(update["installer"]) else open(update["installer"], "rb")
+        with source, open(path + ".part", "wb") as out:
             while chunk := source.read(65536):
                 if stop.is_set():
                     return
                 out.write(chunk)
                 digest.update(chunk)
-                received += len(chunk)
-                if received > update["bytes"]:
+                if (received := received + len(chunk)) > update["bytes"]:
                     raise EngineError("安装包比更新信息中的大小更大，已停止下载。")
                 if time.monotonic() - saved > 0.2:
-                    save(state="downloading", error="")
+                    save(state="downloading")
                     saved = time.monotonic()
         if received != update["bytes"] or digest.hexdigest() != update["sha256"]:
             raise EngineError("安装包校验失败（大小或 SHA-256 不符），已删除。")
-        replace(part, path)
-        save(state="ready", error="")
+        replace(path + ".part", path)
+        save(state="ready")
     except Exception as error:
         log(f"update download failed: {error!r}")
         received = 0
-        save(state="error", error=str(error) if isinstance(error, EngineError) else str(net_error("下载更新失败", error)))
+        save(state="error", error=str(error if isinstance(error, EngineError) else net_error("下载更新失败", error)))
     finally:
-        remove(part)
+        remove(path + ".part")
 
 
 def a_update_download(req, root, job):
@@ -1557,26 +1370,23 @@ def a_update_download(req, root, job):
             return snapshot(state)
         if not state.get("update") or state["state"] not in ("available", "cancelled", "error"):
             raise EngineError("没有可下载的更新，请先检查更新。")
-        os.makedirs(os.path.join(root, "updates"), exist_ok=True)
-        state = {"state": "downloading", "update": state["update"], "received": 0, "total": state["update"]["bytes"], "error": ""}
-        write_json(state_file(root), state)
+        state = save_state(root, {"update": state["update"], "total": state["update"]["bytes"]}, state="downloading")
         stop = threading.Event()
         thread = threading.Thread(target=download_update, args=(root, state["update"], stop), daemon=True)
-        DOWNLOAD.update(thread=thread, stop=stop, root=root)
+        DOWNLOAD.update(thread=thread, stop=stop)
         thread.start()
         return snapshot(state)
 
 
 def a_update_cancel(req, root, job):
+    """Changes nothing unless a download runs."""
     with UPDATE_LOCK:
         state = update_state(root)
         if state["state"] != "downloading":
             return snapshot(state)
         DOWNLOAD["stop"].set()
-        thread = DOWNLOAD["thread"]
-        state = {"state": "cancelled", "update": state["update"], "received": 0, "total": state["update"]["bytes"], "error": ""}
-        write_json(state_file(root), state)
-    thread.join(5)
+        state = save_state(root, {"update": state["update"], "total": state["update"]["bytes"]}, state="cancelled")
+    DOWNLOAD["thread"].join(5)
     remove(installer_path(root, state["update"]) + ".part")
     return snapshot(state)
 
@@ -1588,50 +1398,39 @@ def a_update_prepare_install(req, root, job):
             raise EngineError("更新安装包尚未下载完成。")
         update = state["update"]
         path = installer_path(root, update)
-        if not os.path.isfile(path) or os.path.getsize(path) != update["bytes"] or file_sha256(path) != update["sha256"]:
-            write_json(state_file(root), {**state, "state": "error", "received": 0, "error": "安装包已损坏或被删除，请重新下载。"})
+        if not os.path.isfile(path) or file_sha256(path) != update["sha256"]:
             raise EngineError("安装包已损坏或被删除，请重新下载。")
     return {"bytes": update["bytes"], "sha256": update["sha256"], "build": update["build"], "version": update["version"], "path": path}
 
 
-# ---------------------------------------------------------------- protocol
+# --- protocol
 
-ACTIONS = {
-    "list": a_list, "folders": a_folders, "import": a_import, "move": a_move, "setDocumentFolder": a_set_document_folder,
-    "setDocumentFavorite": a_set_document_favorite, "setDocumentTrashed": a_set_document_trashed,
-    "rename_document": a_rename_document, "create_folder": a_create_folder, "rename_folder": a_rename_folder,
-    "delete_folder": a_delete_folder, "recover": a_recover, "reading": a_reading,
-    "page_info": a_page_info, "render": a_render, "page_text": a_page_text, "document_navigation": a_document_navigation,
-    "search_document": a_search_document, "library_search": a_library_search, "reading_page": a_reading_page,
-    "annotations": a_annotations, "save_annotation": a_save_annotation, "update_annotation": a_update_annotation,
-    "delete_annotation": a_delete_annotation, "export_annotations": a_export_annotations, "export_notes": a_export_notes,
-    "profiles": a_profiles, "services": a_profiles, "profile_save": a_profile_save, "profile_delete": a_profile_delete,
-    "profile_activate": a_profile_activate, "translate": a_translate, "export_reading": a_export_reading,
-    "export": a_export_reading, "glossaries": a_glossaries, "glossary_get": a_glossary_get,
-    "glossary_create": a_glossary_create, "glossary_update": a_glossary_update, "glossary_duplicate": a_glossary_duplicate,
-    "glossary_delete": a_glossary_delete, "glossary_import": a_glossary_import, "glossary_export": a_glossary_export,
-    "glossary_add_terms": a_glossary_add_terms, "suggest_terms": a_suggest_terms, "glossary_suggest_terms": a_suggest_terms,
-    "ask": a_ask, "load_chat": a_load_chat, "save_chat": a_save_chat,
-    "literature_settings": a_literature_settings, "literature_save_settings": a_literature_save_settings,
-    "literature_search": a_literature_search, "literature_open": a_literature_open, "literature_cleanup": a_literature_cleanup,
-    "update_check": a_update_check, "update_status": a_update_status, "update_snapshot": a_update_status,
-    "update_download": a_update_download, "update_cancel": a_update_cancel, "update_prepare_install": a_update_prepare_install,
-}
+ACTIONS = {name[2:]: handler for name, handler in globals().items() if name.startswith("a_")}
+ACTIONS.update({
+    "list": lambda req, root, job: load_library(root)["documents"],
+    "folders": lambda req, root, job: load_library(root)["folders"],
+    "import": lambda req, root, job: import_pdf(root, req.get("path")),
+    "move": lambda req, root, job: set_folder(root, req.get("document_id"), req.get("folder_id")),
+    "setDocumentFolder": lambda req, root, job: set_folder(root, req.get("id"), req.get("folder_id")),
+    "setDocumentFavorite": lambda req, root, job: change_doc(root, req.get("id"), favorite=bool(req.get("favorite"))),
+    "setDocumentTrashed": lambda req, root, job: change_doc(root, req.get("id"), trashed=bool(req.get("trashed"))),
+    "services": a_profiles, "export": a_export_reading, "glossary_suggest_terms": a_suggest_terms,
+    "update_snapshot": a_update_status})
 
 
 def dispatch(req, job):
     handler = ACTIONS.get(req.get("action"))
     if handler is None:
         raise EngineError(f"不支持的操作：{req.get('action')}")
-    root = req.get("dataRoot")
-    if not isinstance(root, str) or not root.strip():
+    if not text(req, "dataRoot"):
         raise EngineError("请求缺少数据目录（dataRoot）。")
-    root = os.path.abspath(root)
+    root = os.path.abspath(req["dataRoot"])
     os.makedirs(root, exist_ok=True)
     return handler(req, root, job)
 
 
 def failure(error):
+    """Call it inside the except block."""
     if isinstance(error, EngineError):
         return error.code, str(error)
     log(traceback.format_exc())
@@ -1655,6 +1454,10 @@ def parse(raw):
     return value if isinstance(value, dict) else None
 
 
+def local(req):
+    return req is not None and "requestId" in req and "protocolVersion" in req
+
+
 def answer(req):
     reply = {"protocolVersion": 1, "requestId": req["requestId"]}
     try:
@@ -1668,9 +1471,9 @@ def answer(req):
 
 
 def serve(req):
-    """Persistent local session: one envelope line per request line until stdin ends."""
+    """Local session: one envelope line per request line until stdin ends."""
     while True:
-        if req is not None and "requestId" in req and "protocolVersion" in req:
+        if local(req):
             write_line(answer(req))
         else:
             log("ignored a line that is not a local-session request")
@@ -1681,7 +1484,7 @@ def serve(req):
 
 
 def run_job(req):
-    """One-shot job: ready, events, then exactly one result or error; a cancel line on stdin stops it."""
+    """ready, events, then one result or error; a cancel line stops it."""
     job_id, attempt_id, sequence, lock = str(uuid.uuid4()), str(uuid.uuid4()), 0, threading.Lock()
 
     def emit(kind, fields):
@@ -1690,21 +1493,17 @@ def run_job(req):
             sequence += 1
             head = {"protocolVersion": 1, "jobId": job_id, "attemptId": attempt_id, "sequence": sequence, "type": kind}
             line = encode({**fields, **head})
-            if len(line) > MAX_LINE:
-                line = encode({**head, "type": "error", "message": "结果超过 1 MiB，无法返回。"})
-            write_line(line)
-
-    job = Job(emit)
+            write_line(line if len(line) <= MAX_LINE else encode({**head, "type": "error", "message": "结果超过 1 MiB，无法返回。"}))
 
     def watch():
         for raw in iter(sys.stdin.buffer.readline, b""):
             if (parse(raw) or {}).get("action") == "cancel":
                 job.cancelled.set()
 
+    job = Job(emit)
     threading.Thread(target=watch, daemon=True).start()
     if req is None:
-        emit("error", {"message": "请求格式无效。"})
-        return
+        return emit("error", {"message": "请求格式无效。"})
     emit("ready", {})
     try:
         result = dispatch(req, job)
@@ -1720,8 +1519,7 @@ def main():
     raw = sys.stdin.buffer.readline()
     if not raw:
         return
-    req = parse(raw)
-    if req is not None and "requestId" in req and "protocolVersion" in req:
+    if local(req := parse(raw)):
         serve(req)
     else:
         run_job(req)

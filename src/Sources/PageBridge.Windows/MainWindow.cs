@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
                     });
                 }
             });
-            if (state == "idle")
+            if (state == "checking")
             {
                 requestPending = true; await Refresh();
                 try { await backend.CallAsync("update_check", null, CancellationToken.None); }
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
             {
                 if (state == "available")
                 {
-                    requestPending = true; await Refresh();
+                    args.Cancel = true; requestPending = true; await Refresh();
                     await backend.CallAsync("update_download", null, CancellationToken.None);
                 }
                 else if (state == "downloaded") { installRequested = true; }
@@ -134,6 +134,13 @@ public sealed partial class MainWindow : Window
                 var d = args.GetDeferral(); cancelPending = true; await Refresh();
                 try { await backend.CallAsync("update_cancel", null, CancellationToken.None); }
                 catch (Exception e) { commandError = e.Message; }
+                finally { d.Complete(); }
+            }
+            else
+            {
+                var d = args.GetDeferral(); args.Cancel = true; state = "checking"; commandError = null; requestPending = true; await Refresh();
+                try { await backend.CallAsync("update_check", null, CancellationToken.None); }
+                catch (Exception e) { state = "failed"; requestPending = false; commandError = e.Message; await Refresh(); }
                 finally { d.Complete(); }
             }
         };

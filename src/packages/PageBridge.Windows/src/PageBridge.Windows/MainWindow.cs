@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
     private bool updatingNavigation;
     private int navigationTab;
     private int navigationGeneration;
-    private string inspectorKind = "";
+    private string? inspectorKind;
     private string navigationIdentity = "";
     private string annotationHash = "";
     private JsonArray savedAnnotations = [];
