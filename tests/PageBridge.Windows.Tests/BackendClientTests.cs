@@ -83,6 +83,23 @@ public class BackendClientTests : IDisposable
     }
 
     [Fact]
+    public async Task AnnotationStepsUndoAndRedoThroughTheEngine()
+    {
+        using var client = Engine();
+        var (_, id, _) = await LibraryAsync(client);
+        var hash = (string)(await client.CallAsync("page_text", new JsonObject { ["document_id"] = id, ["page"] = 0 }))!["source_sha256"]!;
+        var saved = await client.CallAsync("save_annotation", new JsonObject { ["document_id"] = id, ["source_sha256"] = hash,
+            ["annotation"] = new JsonObject { ["kind"] = "bookmark", ["page"] = 1, ["regions"] = new JsonArray(), ["note"] = "", ["selected_text"] = "" } });
+        var step = new AnnotationStep(null, (JsonObject)saved!["annotations"]![0]!.DeepClone());
+        var (undo, undoRequest) = AnnotationStep.Request(id, hash, step.After, step.Before);
+        Assert.Empty((await client.CallAsync(undo, undoRequest))!["annotations"]!.AsArray());
+        var (redo, redoRequest) = AnnotationStep.Request(id, hash, step.Before, step.After);
+        Assert.Equal((string)step.After!["id"]!, (string)(await client.CallAsync(redo, redoRequest))!["annotations"]![0]!["id"]!);
+        var stale = AnnotationStep.Request(id, new string('0', 64), step.After, null);
+        Assert.Equal("文档已被刷新或替换，请重新打开后再问。", (await Assert.ThrowsAsync<BackendException>(() => client.CallAsync(stale.Method, stale.Request))).Message);
+    }
+
+    [Fact]
     public async Task EngineErrorsBecomeBackendExceptions()
     {
         using var client = Engine();

@@ -19,6 +19,18 @@ public class RuleTests
     }
 
     [Fact]
+    public void ReadingPositionRoundTripsThroughPageGeometry()
+    {
+        double[] heights = [800, 600, 800];
+        var offsets = PageScrollGeometry.Offsets(heights, 16, 16);
+        Assert.Equal([16, 832, 1448], offsets);
+        Assert.Equal((1, 0.5), PageScrollGeometry.Locate(PageScrollGeometry.Offset(1, 0.5, offsets, heights), offsets, heights));
+        Assert.Equal((1, 0), PageScrollGeometry.Locate(831.5, offsets, heights));
+        Assert.Equal((0, 0), PageScrollGeometry.Locate(0, offsets, heights));
+        Assert.Equal((2, 1), PageScrollGeometry.Locate(99999, offsets, heights));
+    }
+
+    [Fact]
     public void GlossaryConflictsNameSourcesWithDifferentTargets()
     {
         var text = "# comment\nservo drive = 伺服驱动器\nCPU = 处理器\nServo Drive = 伺服驱动\ncpu\t处理器\nPLC\nPLC = 可编程控制器";
