@@ -135,7 +135,6 @@ public sealed partial class MainWindow : Window
         source.SelectionChanged += (_, _) => RenderGlossaries();
         target.SelectionChanged += (_, _) => RenderGlossaries();
         RenderGlossaries();
-        UpdateGlossaryButton();
         UpdateAppend();
         var manage = new HyperlinkButton { Content = "管理…", Padding = new Thickness(6, 2, 6, 2) };
         content.Children.Add(Labeled("术语表", Row(glossaryButton, manage)));
