@@ -121,19 +121,20 @@ internal sealed class AnnotationsPanel : Grid, IDisposable
         return true;
     }
 
-    public async Task CreateNoteAsync(JsonObject draft)
+    public async Task<bool> CreateNoteAsync(JsonObject draft)
     {
-        if (disposed || documentId.Length == 0) return;
+        if (disposed || documentId.Length == 0) return false;
         var text = await AskNoteAsync("添加笔记", Text(draft, "selected_text"), Text(draft, "note"), true);
-        if (text is null || disposed) return;
+        if (text is null || disposed) return false;
         var annotation = (JsonObject)draft.DeepClone();
         annotation["note"] = text;
         var id = documentId;
         var known = items.Select(a => Text(a, "id")).ToHashSet();
         var response = await CallAsync("save_annotation", new JsonObject { ["annotation"] = annotation });
-        if (disposed || id != documentId) return;
+        if (disposed || id != documentId) return true;
         var added = Clone(response?["annotations"]?.AsArray().LastOrDefault(a => !known.Contains(Text(a, "id"))));
         Finish(id, response, null, added, "已添加笔记");
+        return true;
     }
 
     public async Task EditAnnotationAsync(string id)

@@ -18,7 +18,7 @@ internal sealed class AssistantPanel : Grid, IDisposable
     private readonly Action<int> navigate;
     private readonly Func<int> currentPage, selectionPage;
     private readonly Func<string> selectedText;
-    private readonly Func<string, Task> saveNote;
+    private readonly Func<string, Task<bool>> saveNote;
     private readonly Func<ContentDialog, Task<ContentDialogResult>> showDialog;
     private readonly Microsoft.UI.Dispatching.DispatcherQueue dispatcher;
     private readonly CancellationTokenSource lifetime = new();
@@ -42,7 +42,7 @@ internal sealed class AssistantPanel : Grid, IDisposable
     private bool loading, disposed;
 
     internal AssistantPanel(BackendClient backend, Action<int> navigate, Func<int> currentPage, Func<string> selectedText,
-        Func<string, Task> saveNote, Func<ContentDialog, Task<ContentDialogResult>> showDialog, Func<int> selectionPage)
+        Func<string, Task<bool>> saveNote, Func<ContentDialog, Task<ContentDialogResult>> showDialog, Func<int> selectionPage)
     {
         (this.backend, this.navigate, this.currentPage, this.selectedText) = (backend, navigate, currentPage, selectedText);
         (this.saveNote, this.showDialog, this.selectionPage) = (saveNote, showDialog, selectionPage);
@@ -241,7 +241,7 @@ internal sealed class AssistantPanel : Grid, IDisposable
                 note.IsEnabled = text.Trim().Length > 0;
                 note.Click += async (_, _) =>
                 {
-                    try { await saveNote(text); if (!disposed) status.Text = "已存为笔记"; }
+                    try { if (await saveNote(text) && !disposed) status.Text = "已存为笔记"; }
                     catch (Exception error) { if (!disposed) status.Text = error.Message; }
                 };
                 content.Children.Add(note);

@@ -11,6 +11,11 @@ public partial class App
     private static void Main(string[] args)
     {
         global::WinRT.ComWrappersSupport.InitializeComWrappers();
-        global::Microsoft.UI.Xaml.Application.Start(_ => new App());
+        global::Microsoft.UI.Xaml.Application.Start(_ =>
+        {
+            var context = new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
+            global::System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            new App();
+        });
     }
 }

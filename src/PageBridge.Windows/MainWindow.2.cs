@@ -80,41 +80,12 @@ public sealed partial class MainWindow : Window
         draftTables = owner.selected?["reading_translate_tables"]?.GetValue<bool>() ?? true;
         chosenTables = initial?.TranslateTables ?? true;
         tables = new CheckBox { Content = "自动翻译表格", IsChecked = chosenTables, FontSize = 13 };
-        tables.Click += async (_, _) =>
-        {
-            var previous = chosenTables; chosenTables = tables.IsChecked == true;
-            if (!chosenTables) return;
-            var dialog = new ContentDialog
-            {
-                XamlRoot = owner.root.XamlRoot, Title = "自动翻译表格？",
-                Content = new TextBlock
-                {
-                    Text = "表格会发送给所配置的翻译服务。这可能增加 API 费用并超出供应商速率限制。",
-                    TextWrapping = TextWrapping.Wrap
-                },
-                PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
-            };
-            if (await owner.ShowDialogAsync(dialog) != ContentDialogResult.Primary) chosenTables = previous;
-        };
+        var tablesTicked = false;
+        tables.Click += RememberTables;
+        tables.Click += (_, _) => tablesTicked = chosenTables;
         content.Children.Add(appendRow); content.Children.Add(tables);
         range.SelectionChanged += RangeChanged;
-        append.Click += async (_, _) =>
-        {
-            if (append.IsChecked != false) { UpdateAppend(); return; }
-            append.IsChecked = true;
-            var dialog = new ContentDialog
-            {
-                XamlRoot = owner.root.XamlRoot, Title = "替换已译页面？",
-                Content = new TextBlock
-                {
-                    Text = "全新译文会替换选中页面已保存的阅读译文。原始 PDF 保持不变。",
-                    TextWrapping = TextWrapping.Wrap
-                },
-                PrimaryButtonText = "替换", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
-            };
-            append.IsChecked = await owner.ShowDialogAsync(dialog) != ContentDialogResult.Primary;
-            UpdateAppend();
-        };
+        append.Click += AppendClicked;
 
         Microsoft.UI.Xaml.Controls.Flyout flyout = null!;
         var all = await owner.backend.CallAsync("glossaries");
@@ -182,7 +153,39 @@ public sealed partial class MainWindow : Window
             await owner.GlossaryManagerAsync(stored.GlossaryIds?.FirstOrDefault());
             return await owner.TranslationDialogAsync(name, services, stored);
         }
-        return result == ContentDialogResult.Primary ? Choice() : null;
+        if (result != ContentDialogResult.Primary) return null;
+        // WinUI shows one ContentDialog at a time: the confirmations follow once the options dialog has closed.
+        var choice = Choice();
+        if (owner.HasReading && range.SelectedIndex == 1 && !choice.Append)
+        {
+            var replace = new ContentDialog
+            {
+                XamlRoot = owner.root.XamlRoot, Title = "替换已译页面？",
+                Content = new TextBlock
+                {
+                    Text = "全新译文会替换选中页面已保存的阅读译文。原始 PDF 保持不变。",
+                    TextWrapping = TextWrapping.Wrap
+                },
+                PrimaryButtonText = "替换", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
+            };
+            if (await owner.ShowDialogAsync(replace) != ContentDialogResult.Primary)
+                return await owner.TranslationDialogAsync(name, services, choice with { Append = true });
+        }
+        if (tablesTicked && !choice.Append)
+        {
+            var confirm = new ContentDialog
+            {
+                XamlRoot = owner.root.XamlRoot, Title = "自动翻译表格？",
+                Content = new TextBlock
+                {
+                    Text = "表格会发送给所配置的翻译服务。这可能增加 API 费用并超出供应商速率限制。",
+                    TextWrapping = TextWrapping.Wrap
+                },
+                PrimaryButtonText = "开始翻译", CloseButtonText = "取消", DefaultButton = ContentDialogButton.Primary
+            };
+            if (await owner.ShowDialogAsync(confirm) != ContentDialogResult.Primary) choice = choice with { TranslateTables = false };
+        }
+        return choice;
     }
     }
 

@@ -65,6 +65,7 @@ public sealed partial class MainWindow : Window
             bar.IsIndeterminate = state == "checking";
             bar.Value = (double?)snapshot?["progress"] ?? (state == "downloaded" ? 100 : 0);
             notes.Visibility = hasNotes ? Visibility.Visible : Visibility.Collapsed;
+            notes.NavigateUri = hasNotes && Uri.TryCreate(Text(snapshot, "notes_url"), UriKind.Absolute, out var notesUri) ? notesUri : null;
             AutomationProperties.SetLiveSetting(heading, AutomationLiveSetting.Polite);
             UpdateCommandsAsync();
         }

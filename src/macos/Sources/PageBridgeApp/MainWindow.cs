@@ -246,7 +246,7 @@ public sealed partial class MainWindow : Window
         var id = Text(doc, "id");
         if (Flag(doc, "trashed"))
         {
-            menu.Items.Add(MenuItem("恢复文档", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = false }); await ReloadAsync(); }));
+            menu.Items.Add(MenuItem("恢复文档", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = false }); await ReloadAsync(); ApplySelectedMetadata(); }));
         }
         else
         {
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
             }
             menu.Items.Add(move);
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(MenuItem("移入回收站", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = true }); if (selected?["id"]?.ToString() == id) selected = null; RefreshList(); RefreshNavigation(); await Attempt(() => ReloadAsync()); }));
+            menu.Items.Add(MenuItem("移入回收站", async () => { await backend.CallAsync("setDocumentTrashed", new JsonObject { ["id"] = id, ["trashed"] = true }); await ReloadAsync(); ApplySelectedMetadata(); await ReconcileSelectionAsync(); }));
         }
         menu.Items.Add(MenuItem("在资源管理器中显示", () => RevealPDFAsync(Text(doc, "input_path"))));
         return menu;

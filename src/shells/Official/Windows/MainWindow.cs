@@ -172,8 +172,8 @@ public sealed partial class MainWindow : Window
             try
             {
                 var glossaryId = PickedGlossary(picker);
-                await backend.CallAsync("glossary_add_terms", new JsonObject { ["document_id"] = documentId, ["glossary_id"] = glossaryId, ["terms"] = terms });
-                addedTo = glossaryId;
+                var added = await backend.CallAsync("glossary_add_terms", new JsonObject { ["document_id"] = documentId, ["glossary_id"] = glossaryId, ["terms"] = terms });
+                addedTo = Text(added, "glossary_id");
             }
             catch (Exception ex) { error.Text = ex.Message; args.Cancel = true; }
             finally { deferral.Complete(); }

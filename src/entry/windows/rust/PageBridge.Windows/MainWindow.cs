@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
 
     private void NavigateReading(int number)
     {
-        ActivateOriginal();
+        if (mode.SelectedIndex != 2) ActivateOriginal();
         page.Value = Math.Clamp(number + 1, 1, page.Maximum);
         JumpToPage((int)page.Value);
         UpdateNavigationPage();
@@ -232,9 +232,9 @@ public sealed partial class MainWindow : Window
     private Task AddNoteAsync()
         => SaveNoteAsync(null);
 
-    private async Task SaveNoteAsync(string note)
+    private async Task<bool> SaveNoteAsync(string note)
     {
-        if (selected is null) return;
+        if (selected is null) return false;
         var selection = originalPages.Selection;
         var draft = new JsonObject
         {
@@ -247,8 +247,8 @@ public sealed partial class MainWindow : Window
         var id = Text(selected, "id");
         var generation = selectionGeneration;
         await ShowInspectorAsync("notes");
-        if (generation != selectionGeneration || id != Text(selected, "id")) return;
-        await annotationsPanel.CreateNoteAsync(draft);
+        if (generation != selectionGeneration || id != Text(selected, "id")) return false;
+        return await annotationsPanel.CreateNoteAsync(draft);
     }
 
     private async Task ExportAnnotationsAsync(string kind, string hash)

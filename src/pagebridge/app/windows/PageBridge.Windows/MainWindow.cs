@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
             args.Cancel = error.Text != "";
         }
 
-        internal TranslationChoice Choice() => new TranslationChoice(LanguageCode(source), LanguageCode(target), range.SelectedIndex == 1 ? pages.Text.Trim() : null, chosenIds.ToList(), owner.HasReading && range.SelectedIndex == 1 && append.IsChecked == true, chosenTables);
+        internal TranslationChoice Choice() => new TranslationChoice(LanguageCode(source), LanguageCode(target), range.SelectedIndex == 1 ? pages.Text.Trim() : null, chosenIds.ToList(), owner.HasReading && range.SelectedIndex == 1 && append.IsChecked == true, tables.IsChecked == true);
 
         internal void ManageGlossaries(object sender, RoutedEventArgs e)
         {
