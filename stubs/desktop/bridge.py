@@ -359,8 +359,11 @@ def a_page_text(req, root, job):
         page = page_of(pdf, req.get("page"))
         view, lines, tokens, links = page.rotation_matrix, {}, [], []
         for x0, y0, x1, y1, word, block, line, _ in page.get_text("words"):
+            if (block, line) in lines:  # the space between two words of a line, over the gap between them
+                tokens.append({"text": " ", "rect": rect_json(fitz.Rect(end, y0, x0, y1) * view), "line": lines[block, line]})
             tokens.append({"text": word, "rect": rect_json(fitz.Rect(x0, y0, x1, y1) * view),
                            "line": lines.setdefault((block, line), len(lines))})
+            end = x1
         for link in page.get_links():
             rect = rect_json(link["from"] * view)
             if link["kind"] in (fitz.LINK_GOTO, fitz.LINK_NAMED) and link.get("page", -1) >= 0:
@@ -628,7 +631,7 @@ def save_glossaries(root, data):
 def parse_entries(body):
     entries = []
     for line in body.split("\n"):
-        source, _, target = line.partition("=")
+        source, _, target = line.partition("\t" if "\t" in line.strip() else "=")
         if source.strip() and not line.strip().startswith("#"):
             entries.append((source.strip(), target.strip()))
     return entries
@@ -772,7 +775,7 @@ def term_replacer(root, ids, source, target):
     for g in BUILTIN + data["glossaries"]:
         if g["id"] in ids and g["source_language"] in ("", source) and g["target_language"] in ("", target):
             for s, t in parse_entries(g["text"]):
-                terms.setdefault(s.lower(), (s, t))
+                terms[s.lower()] = (s, t)  # the last line wins, and the user's glossaries over the built-in one
     if not terms:
         return lambda value: value
     edge = lambda c: "[A-Za-z0-9]" if c.isascii() and c.isalnum() else None
@@ -855,6 +858,7 @@ def a_translate(req, root, job):
     profiles = load_profiles(root)["profiles"]
     profile = find(profiles, req.get("service_id"), "所选翻译服务不存在，请重新选择。" if profiles else "请先配置翻译服务。")
     reading_file, reading = doc_file(root, rec["id"], "reading.json"), reading_of(rec)
+    earlier = reading_of(rec)  # what a cancel puts back
     retry_ids, retry_terms = set(strings(req.get("retryBlockIds"))), [fold(t) for t in strings(req.get("retry_terms"))]
     glossary_ids = strings(req["glossary_ids"]) if isinstance(req.get("glossary_ids"), list) else rec["glossary_ids"]
     wanted = lambda b: b["id"] in retry_ids or any(t in fold(b["sourceText"]) for t in retry_terms)
@@ -901,6 +905,9 @@ def a_translate(req, root, job):
                 done += 1
                 job.progress(n / len(todo), f"已{'重译' if retrying else '翻译'}第 {index + 1} 页（{n}/{len(todo)}）")
     except Exception as error:  # cancelled or failed: what was done stays as a partial reading
+        if isinstance(error, Cancelled) and (retrying or not (req.get("append") and earlier)):  # but only appended pages outlive a cancel
+            write_json(reading_file, earlier) if earlier else remove(reading_file)
+            done = 0
         finish("partial" if done else previous or ("cancelled" if isinstance(error, Cancelled) else "failed"))
         raise
     if glossary_ids:
@@ -1148,7 +1155,7 @@ def map_work(work):
     return {"id": work.get("id") or "", "title": work.get("title") or work.get("display_name") or "",
             "authors": [(a.get("author") or {}).get("display_name", "") for a in work.get("authorships") or []],
             "publication": (primary.get("source") or {}).get("display_name") or "", "year": work.get("publication_year"),
-            "doi": doi, "landing_url": primary.get("landing_page_url") or (f"https://doi.org/{doi}" if doi else work.get("id") or ""),
+            "doi": doi or None, "landing_url": primary.get("landing_page_url") or (f"https://doi.org/{doi}" if doi else work.get("id") or ""),
             "pdf_url": best.get("pdf_url") or primary.get("pdf_url") or ""}
 
 
@@ -1273,7 +1280,7 @@ def snapshot(state):
             "update": {k: u.get(k) for k in ("version", "build", "bytes", "minWindowsBuild", "releaseNotesURL")} if u else None,
             "phase": PHASES.get(current, current), "release_name": u.get("release_name", ""),
             "download_bytes": u.get("bytes", 0), "downloaded_bytes": received,
-            "progress": round(received * 100 / total, 1) if total else 0, "notes_url": u.get("notes_url", ""),
+            "progress": received * 100 // total if total else 0, "notes_url": u.get("notes_url", ""),
             "action_guidance": GUIDANCE.get(current, "")}
 
 

@@ -57,15 +57,17 @@ public class BackendClientTests : IDisposable
         using var client = Engine();
         var (_, id, service) = await LibraryAsync(client);
         var progress = new List<double>();
+        var glossary = (string)(await client.CallAsync("glossary_create", new JsonObject { ["name"] = "新术语表" }))!["id"]!;
+        await client.CallAsync("glossary_update", new JsonObject { ["glossary_id"] = glossary, ["text"] = "servo drive = 伺服\nservo drive = 伺服驱动\ncontrol loop\t控制回路" });
         var document = await client.TranslateAsync(id, service, "en", "zh", "1-2", evt =>
         {
             if (evt["progress"] is JsonValue value) progress.Add((double)value);
             return Task.CompletedTask;
-        });
+        }, glossaryIds: [glossary]);
         Assert.Equal("completed", (string)document["status"]!);
         Assert.NotEmpty(progress);
         var page = await client.CallAsync("reading_page", new JsonObject { ["document_id"] = id, ["page"] = 0 });
-        Assert.Contains(page!["blocks"]!.AsArray(), block => ((string)block!["translatedText"]!).Length > 0);
+        Assert.Contains(page!["blocks"]!.AsArray(), block => ((string)block!["translatedText"]!).Contains("伺服驱动 or 控制回路"));
     }
 
     [Fact]
@@ -80,6 +82,13 @@ public class BackendClientTests : IDisposable
             return Task.CompletedTask;
         }, cancellation.Token));
         Assert.Equal("completed", (string)(await client.TranslateAsync(id, service, "en", "zh", "", _ => Task.CompletedTask))["status"]!);
+        using var again = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.TranslateAsync(id, service, "en", "zh", "", evt =>
+        {
+            if ((double?)evt["progress"] > 0) again.Cancel();
+            return Task.CompletedTask;
+        }, again.Token));
+        Assert.Equal("translated", (string)(await client.CallAsync("reading_page", new JsonObject { ["document_id"] = id, ["page"] = 2 }))!["page_status"]!);
     }
 
     [Fact]
@@ -87,7 +96,10 @@ public class BackendClientTests : IDisposable
     {
         using var client = Engine();
         var (_, id, _) = await LibraryAsync(client);
-        var hash = (string)(await client.CallAsync("page_text", new JsonObject { ["document_id"] = id, ["page"] = 0 }))!["source_sha256"]!;
+        var text = (await client.CallAsync("page_text", new JsonObject { ["document_id"] = id, ["page"] = 0 }))!;
+        var hash = (string)text["source_sha256"]!;
+        Assert.Contains("PageBridge keeps a library of PDF documents on this computer.\nOpen a document", string.Join("\n", text["tokens"]!.AsArray()
+            .GroupBy(t => (int)t!["line"]!).Select(line => string.Concat(line.Select(t => (string)t!["text"]!)))));
         var saved = await client.CallAsync("save_annotation", new JsonObject { ["document_id"] = id, ["source_sha256"] = hash,
             ["annotation"] = new JsonObject { ["kind"] = "bookmark", ["page"] = 1, ["regions"] = new JsonArray(), ["note"] = "", ["selected_text"] = "" } });
         var step = new AnnotationStep(null, (JsonObject)saved!["annotations"]![0]!.DeepClone());
@@ -109,6 +121,21 @@ public class BackendClientTests : IDisposable
         await Assert.ThrowsAsync<BackendException>(() => client.CallAsync("ask", new JsonObject { ["document_id"] = missing["document_id"]!.DeepClone(), ["question"] = "什么？" }));
         var large = await Assert.ThrowsAsync<BackendException>(() => client.CallAsync("ask", new JsonObject { ["question"] = new string('x', 70000) }));
         Assert.StartsWith("本次输入超过 64 KB", large.Message);
+    }
+
+    [Fact]
+    public async Task UpdateSnapshotsReadAsWholePercents()
+    {
+        var installer = new byte[100000];
+        File.WriteAllBytes(Path.Combine(root, "setup.exe"), installer);
+        File.WriteAllText(Path.Combine(root, "feed.json"), new JsonObject { ["version"] = "2.0", ["build"] = 2, ["bytes"] = installer.Length,
+            ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(installer)), ["installer"] = "setup.exe" }.ToJsonString());
+        Environment.SetEnvironmentVariable("PAGEBRIDGE_UPDATE_FEED", Path.Combine(root, "feed.json"));
+        using var client = Engine();
+        await client.CallAsync("update_check");
+        var snapshot = await client.CallAsync("update_download");
+        while ((int?)snapshot!["progress"] < 100 && (string)snapshot["phase"]! == "downloading") snapshot = await client.CallAsync("update_snapshot");
+        Assert.Equal(("downloaded", 100), ((string)snapshot["phase"]!, (int?)snapshot["progress"]));
     }
 
     private const string Misbehaving = """
