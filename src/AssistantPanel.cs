@@ -106,7 +106,8 @@ internal sealed class AssistantPanel : Grid, IDisposable
             messages = result?["messages"] is JsonArray saved ? (JsonArray)saved.DeepClone() : [];
             status.Text = "";
         }
-        catch (Exception error) { if (!disposed && rev == revision) status.Text = error.Message; }
+        // Forget the binding, so nothing overwrites the stored conversation and the next bind loads it again.
+        catch (Exception error) { if (!disposed && rev == revision) { documentId = ""; status.Text = error.Message; } }
         finally { if (!disposed && rev == revision) { loading = false; Render(); } }
     }
 

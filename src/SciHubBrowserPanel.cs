@@ -104,7 +104,7 @@ internal sealed class SciHubBrowserPanel : Grid, IDisposable
         DispatcherQueue.TryEnqueue(async () =>
         {
             try { await resolved(uri); }
-            catch (Exception ex) { if (!disposed) hint.Text = ex.Message; }
+            catch (Exception ex) { found = false; if (!disposed) hint.Text = ex.Message; }
         });
     }
 

@@ -57,6 +57,7 @@ internal static partial class LiteratureAddress
             return null;
         }
         var joined=endpoint.AbsoluteUri.TrimEnd('/')+"/"+string.Join("/",normalized.Split('/').Select(Uri.EscapeDataString));
-        return PublicURL(joined);
+        // Dot segments of the DOI are resolved: the article must stay under the configured root.
+        return PublicURL(joined) is { } article && article.AbsolutePath.StartsWith(endpoint.AbsolutePath.TrimEnd('/')+"/",StringComparison.Ordinal) ? article : null;
     }
 }

@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
         foreach (var profile in profiles)
         {
             combo.Items.Add($"{Text(profile, "name")}（{Text(profile, "model")}）");
-            if (((combo.Items[^1] as string)?.Contains(preferred ?? "", StringComparison.Ordinal) ?? false)
+            if ((!string.IsNullOrEmpty(preferred) && ((combo.Items[^1] as string)?.Contains(preferred, StringComparison.Ordinal) ?? false))
                 || Equals(Text(profile, "translation_service_id"), preferred) || combo.Items.Count == 1)
                 combo.SelectedIndex = combo.Items.Count - 1;
         }

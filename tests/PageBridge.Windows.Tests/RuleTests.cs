@@ -77,6 +77,7 @@ public class RuleTests
             "https://127.0.0.1/x", "https://[::1]/x", "https://printer.local", "https://intranet", "https://site.test" })
             Assert.Null(LiteratureAddress.PublicURL(refused));
         Assert.Equal("https://sci-hub.ru/10.1000/xy%231", LiteratureAddress.ArticleURL("https://sci-hub.ru/", "10.1000/XY#1")?.AbsoluteUri);
+        Assert.Null(LiteratureAddress.ArticleURL("https://sci-hub.ru/mirror/", "10.1000/../../x"));
         Assert.Null(LiteratureAddress.ArticleURL("https://sci-hub.ru/?q=1", "10.1000/xyz"));
         Assert.Null(LiteratureAddress.ArticleURL("https://sci-hub.ru", "not a doi"));
     }

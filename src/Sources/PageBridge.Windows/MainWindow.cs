@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetAutomationId(bar, "UpdateProgress");
         AutomationProperties.SetAutomationId(notes, "UpdateReleaseNotes");
         JsonNode snapshot = null; var state = "checking"; bool requestPending = false, cancelPending = false; var installRequested = false;
-        string commandError = null;
+        string commandError = null, pollError = null;
         Task? pollTask = null;
         async Task Refresh()
         {
@@ -93,12 +93,13 @@ public sealed partial class MainWindow : Window
                     JsonNode current;
                     try { current = await backend.CallAsync("update_snapshot", null, polling.Token); }
                     catch (OperationCanceledException) { break; }
-                    catch (Exception e) { commandError = e.Message; DispatcherQueue.TryEnqueue(async () =>
+                    catch (Exception e) { commandError = pollError = e.Message; DispatcherQueue.TryEnqueue(async () =>
                     { await Refresh(); }); continue; }
                     DispatcherQueue.TryEnqueue(async () =>
                     {
                         if (windowClosed || !updatesDialogOpen) return;
                         snapshot = current;
+                        if (commandError == pollError) commandError = null;
                         state = (string)current?["phase"] ?? "idle";
                         if (state != "downloading") { requestPending = false; cancelPending = false; }
                         try { await Refresh(); } catch { }

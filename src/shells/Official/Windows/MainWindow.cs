@@ -210,7 +210,9 @@ public sealed partial class MainWindow : Window
             var page = ++generation;
             if (text.Length < 2) { note.Text = "请至少输入两个字符。"; return; }
             note.Text = "正在读取文档文字并搜索…";
-            var response = await backend.CallAsync("library_search", new JsonObject { ["query"] = text });
+            JsonNode? response;
+            try { response = await backend.CallAsync("library_search", new JsonObject { ["query"] = text }); }
+            catch (Exception ex) { if (page == generation) note.Text = ex.Message; return; }
             if (page != generation) return;
             var items = response?["results"] as JsonArray ?? [];
             var rows = new List<LibrarySearchRow>();

@@ -162,7 +162,6 @@ public sealed partial class MainWindow : Window
         }
         public async Task LoadAsync(string? selectId)
         {
-            loadedId = selectId;
             if (selectId == null)
             {
                 nameBox.Text = textBox.Text = "";
@@ -177,6 +176,7 @@ public sealed partial class MainWindow : Window
                 SelectPickerValue(sourcePicker, Text(detail, "source_language"));
                 SelectPickerValue(targetPicker, Text(detail, "target_language"));
             }
+            loadedId = selectId;
             loadedName = nameBox.Text;
             loadedText = textBox.Text;
             loadedSource = PickerValue(sourcePicker);
@@ -285,17 +285,18 @@ public sealed partial class MainWindow : Window
             // Changing the highlighted row programmatically when a save is refused
             // would reload the other glossary and silently discard these edits.
             // Keep the current row, announce why the switch is prevented, and retry
-            // when the user selects the same row after fixing the problem.
+            // when the user selects the same row after fixing the problem. A failed load keeps the row the same way.
             if (suppress || list.SelectedItem is not ListViewItem item
                 || (string?)item.Tag == loadedId) return;
-            if (await SaveAsync()) await LoadAsync((string?)item.Tag);
-            else
+            if (await SaveAsync())
             {
-                suppress = true;
-                list.SelectedItem = list.Items.OfType<ListViewItem>()
-                    .FirstOrDefault(item => item.Tag as string == loadedId);
-                suppress = false;
+                try { await LoadAsync((string?)item.Tag); return; }
+                catch (Exception error) { Failure(error); }
             }
+            suppress = true;
+            list.SelectedItem = list.Items.OfType<ListViewItem>()
+                .FirstOrDefault(item => item.Tag as string == loadedId);
+            suppress = false;
         }
         public async void ClosingAsync(ContentDialog sender, ContentDialogClosingEventArgs args)
         {
