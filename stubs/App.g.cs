@@ -1,4 +1,4 @@
-// Stand-in for the code that the WinUI XAML compiler generates from src/Windows/App.xaml on Windows
+// Stand-in for the code that the WinUI XAML compiler generates from src/App.xaml on Windows
 // (App.InitializeComponent for the empty App.xaml and the program's Main). That compiler cannot run
 // on Linux, so the project compiles this file only where '$(OS)' != 'Windows_NT'.
 namespace PageBridge.Windows;

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
     Task<TranslationChoice?> TranslationDialogAsync(string name, JsonNode? services, TranslationChoice? initial = null)
         => new TranslationOptions { owner = this, services = services! }.TranslationOptionsAsync(services, name, initial);
 
-    // The dialog's state and logic live in TranslationOptions (its other members are in pagebridge/app/...).
+    // The dialog's state and logic live in TranslationOptions (its other members are in MainWindow.TranslationOptions.cs).
     private sealed partial class TranslationOptions
     {
     internal async Task<TranslationChoice?> TranslationOptionsAsync(
