@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
             }
             try
             {
-                JsonNode result = await api.backend.CallAsync("glossary_update", new JsonObject
+                JsonNode result = await owner.backend.CallAsync("glossary_update", new JsonObject
                 {
                     ["glossary_id"] = loadedId,
                     ["name"] = nameBox.Text,
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
 
         public async Task ReloadAsync(string selectId)
         {
-            JsonNode result = await api.backend.CallAsync("glossaries");
+            JsonNode result = await owner.backend.CallAsync("glossaries");
             suppress = true;
             list.Items.Clear();
             foreach (JsonNode item in result?["glossaries"]?.AsArray() ?? new JsonArray())

@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
 
     private sealed partial class GlossaryLibrary
     {
-        public MainWindow api = null!;
+        public MainWindow owner = null!;
         public ListView list = null!;
         public TextBlock message = null!;
         public TextBlock count = null!;
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                var detail = await api.backend!.CallAsync("glossary_get", new JsonObject { ["glossary_id"] = selectId });
+                var detail = await owner.backend!.CallAsync("glossary_get", new JsonObject { ["glossary_id"] = selectId });
                 loadedBuiltin = Flag(detail, "builtin");
                 nameBox.Text = Text(detail, "name");
                 textBox.Text = Text(detail, "text");
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
             if (!await SaveAsync()) return;
             try
             {
-                var created = await api.backend!.CallAsync("glossary_create",
+                var created = await owner.backend!.CallAsync("glossary_create",
                     new JsonObject { ["name"] = "新术语表" });
                 await ReloadAsync(Text(created, "id"));
                 nameBox.Focus(FocusState.Programmatic);
@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window
             if (loadedId == null || !await SaveAsync()) return;
             try
             {
-                var copy = await api.backend!.CallAsync("glossary_duplicate",
+                var copy = await owner.backend!.CallAsync("glossary_duplicate",
                     new JsonObject { ["glossary_id"] = loadedId });
                 await ReloadAsync(Text(copy, "id"));
             }
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
             if (loadedId == null) return;
             try
             {
-                await api.backend!.CallAsync("glossary_delete",
+                await owner.backend!.CallAsync("glossary_delete",
                     new JsonObject { ["glossary_id"] = loadedId });
                 loadedId = null;
                 await ReloadAsync(null);
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
             if (!await SaveAsync()) return;
             try
             {
-                var files = await new FileOpenPicker(api.AppWindow.Id)
+                var files = await new FileOpenPicker(owner.AppWindow.Id)
                 {
                     FileTypeFilter = { ".txt", ".csv", ".tsv" },
                 }.PickMultipleFilesAsync();
@@ -241,7 +241,7 @@ public sealed partial class MainWindow : Window
                 foreach (var picked in files)
                     try
                     {
-                        var imported = await api.backend!.CallAsync("glossary_import",
+                        var imported = await owner.backend!.CallAsync("glossary_import",
                             new JsonObject { ["path"] = picked.Path });
                         first ??= Text(imported, "id");
                     }
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
             if (loadedId == null || !await SaveAsync()) return;
             try
             {
-                var destination = await new FileSavePicker(api.AppWindow.Id)
+                var destination = await new FileSavePicker(owner.AppWindow.Id)
                 {
                     SuggestedFileName = loadedName,
                     DefaultFileExtension = ".txt",
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
                     },
                 }.PickSaveFileAsync();
                 if (destination?.Path == null) return;
-                await api.backend!.CallAsync("glossary_export", new JsonObject
+                await owner.backend!.CallAsync("glossary_export", new JsonObject
                 {
                     ["glossary_id"] = loadedId, ["destination"] = destination.Path,
                 });

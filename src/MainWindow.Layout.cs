@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Window
     {
         var library = new GlossaryLibrary
         {
-            api = this, initialId = preferredId,
+            owner = this, initialId = preferredId,
             list = new ListView { SelectionMode = ListViewSelectionMode.Single, Width = 210, Height = 380 },
             message = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
             count = new TextBlock { FontSize = 11, Opacity = 0.65, TextWrapping = TextWrapping.Wrap },
