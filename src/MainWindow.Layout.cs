@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
 
     // Layout: root column 0 is the sidebar, column 1 the empty library, the workspace and the settings overlay.
 
-    private void BuildMacLayout()
+    private void BuildLayout()
     {
         Content = interactionHost;
         interactionHost.Content = root;

@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
         SystemBackdrop = new MicaBackdrop();
         var icon = Path.Combine(AppContext.BaseDirectory, "Assets", "PageBridge.ico");
         if (File.Exists(icon)) AppWindow.SetIcon(icon);
-        BuildMacLayout();
+        BuildLayout();
         InitializeDocumentSearch();
         InitializeShortcuts();
         search.TextChanged += async (_, _) =>
