@@ -207,13 +207,13 @@ public sealed partial class MainWindow : Window
         async Task RunSearch()
         {
             var text = query.Text.Trim();
-            var page = ++generation;
+            var current = ++generation;
             if (text.Length < 2) { note.Text = "请至少输入两个字符。"; return; }
             note.Text = "正在读取文档文字并搜索…";
             JsonNode? response;
             try { response = await backend.CallAsync("library_search", new JsonObject { ["query"] = text }); }
-            catch (Exception ex) { if (page == generation) note.Text = ex.Message; return; }
-            if (page != generation) return;
+            catch (Exception ex) { if (current == generation) note.Text = ex.Message; return; }
+            if (current != generation) return;
             var items = response?["results"] as JsonArray ?? [];
             var rows = new List<LibrarySearchRow>();
             foreach (var node in items)
