@@ -87,21 +87,19 @@ public sealed partial class MainWindow : Window
         range.SelectionChanged += RangeChanged;
         append.Click += AppendClicked;
 
-        Microsoft.UI.Xaml.Controls.Flyout flyout = null!;
-        var all = await owner.backend.CallAsync("glossaries");
-        this.all = all?["glossaries"]?.AsArray().OfType<JsonObject>().ToList()
+        var glossaries = await owner.backend.CallAsync("glossaries");
+        all = glossaries?["glossaries"]?.AsArray().OfType<JsonObject>().ToList()
             ?? new List<JsonObject>();
         chosenIds = (initial?.GlossaryIds?.ToList()
             ?? ((owner.selected?["glossary_ids"] as JsonArray)?.Select(n => n?.GetValue<string>() ?? "")
-                ?? (all?["last_used"]?.AsArray().Select(n => n?.GetValue<string>() ?? "")
+                ?? (glossaries?["last_used"]?.AsArray().Select(n => n?.GetValue<string>() ?? "")
                 ?? Enumerable.Empty<string>()))).ToList();
         glossaryButton = new DropDownButton { Width = 235, HorizontalContentAlignment = HorizontalAlignment.Left };
         glossaryList = new StackPanel { Spacing = 2, Padding = new Thickness(4) };
-        flyout = new Microsoft.UI.Xaml.Controls.Flyout
+        glossaryButton.Flyout = new Microsoft.UI.Xaml.Controls.Flyout
         {
             Content = new ScrollViewer { Content = glossaryList, MaxHeight = 360, Width = 300 }
         };
-        glossaryButton.Flyout = flyout;
         glossaryNote = new TextBlock { FontSize = 11, Opacity = .65, TextWrapping = TextWrapping.Wrap };
         source.SelectionChanged += (_, _) => RenderGlossaries();
         target.SelectionChanged += (_, _) => RenderGlossaries();
