@@ -21,10 +21,10 @@ public sealed partial class MainWindow : Window
         var number = Math.Max(0, (int)page.Value - 1);
         var generation = selectionGeneration;
         var existing = savedAnnotations.FirstOrDefault(a =>
-            Equals(a["kind"]?.AsValue().GetValue<string>() == "bookmark", true) &&
+            a["kind"]?.AsValue().GetValue<string>() == "bookmark" &&
             a["page"]?.GetValue<int>() == number &&
             (a["regions"]?.AsArray().Count ?? 0) == 0 &&
-            !Equals((a["tags"]?.AsArray().Any(t => Equals(t?.GetValue<string>(), CloudTagManager.Tag)) ?? false), true));
+            !(a["tags"]?.AsArray().Any(t => t?.GetValue<string>() == CloudTagManager.Tag) ?? false));
         var request = new JsonObject { ["document_id"] = id, ["source_sha256"] = annotationHash };
         if (existing is not null) request["annotation_id"] = Text(existing, "id");
         else request["annotation"] = new JsonObject
