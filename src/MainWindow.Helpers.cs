@@ -187,7 +187,7 @@ public sealed partial class MainWindow : Window
             {
                 var terms = new JsonArray(entries
                     .Where(e => e.Item1.IsChecked == true)
-                    .Select(e => (JsonNode)new JsonObject { ["source"] = e.Item2, ["target"] = e.Item3.Text.Trim() })
+                    .Select(e => new JsonObject { ["source"] = e.Item2, ["target"] = e.Item3.Text.Trim() })
                     .ToArray());
                 if (terms.Count == 0)
                 {

@@ -160,8 +160,7 @@ public sealed partial class MainWindow : Window
         if (selected is null || steppingAnnotations || annotationsPanel.IsBusy) return;
         string id = Text(selected, "id"), expected = annotationHash;
         int generation = selectionGeneration;
-        var popped = annotationHistory.Take(redo, id, expected);
-        if (popped is not { } taken) { status.Text = redo ? "没有可重做的批注操作" : "没有可撤销的批注操作"; return; }
+        if (annotationHistory.Take(redo, id, expected) is not { } taken) { status.Text = redo ? "没有可重做的批注操作" : "没有可撤销的批注操作"; return; }
         var (step, version) = taken;
         var (method, request) = redo ? AnnotationStep.Request(id, expected, step.Before, step.After) : AnnotationStep.Request(id, expected, step.After, step.Before);
         steppingAnnotations = true;

@@ -36,6 +36,6 @@ internal readonly record struct PdfRect(double X, double Y, double Width, double
 /// A text selection on one PDF page with its source hash, text and rectangles.
 /// </summary>
 internal sealed record PdfSelection(int Page, string SourceHash, string Text, IReadOnlyList<PdfRect> Rects) {
-    internal System.Text.Json.Nodes.JsonArray Regions => new(Rects.Select(r => (System.Text.Json.Nodes.JsonNode)new System.Text.Json.Nodes.JsonObject {
+    internal System.Text.Json.Nodes.JsonArray Regions => new(Rects.Select(r => new System.Text.Json.Nodes.JsonObject {
         ["page"] = Page, ["rect"] = r.ToJson() }).ToArray());
 }
