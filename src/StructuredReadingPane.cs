@@ -539,9 +539,9 @@ sealed class StructuredReadingPane {
         var heading = Text(block, "kind") == "heading";
         var reference = ReferenceFontSize(block);
         var indent = block["firstLineIndent"]?.GetValue<double>() ?? 0d;
-        var stored = background.R * 0.299 + background.G * 0.587 + background.B * 0.114 < 128
+        var contrasting = background.R * 0.299 + background.G * 0.587 + background.B * 0.114 < 128
             ? Colors.White : Colors.Black;
-        var ink = new SolidColorBrush(ReadColor(block["foregroundColor"], stored));
+        var ink = new SolidColorBrush(ReadColor(block["foregroundColor"], contrasting));
         TextAlignment? alignmentValue = alignment switch {
             "center" => TextAlignment.Center,
             "right" => TextAlignment.Right,
