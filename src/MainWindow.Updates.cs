@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
         if (Application.Current is App app) app.RecordUpdateCheck(state);
     }
     private async void SelectedPageTranslate(object _, RoutedEventArgs __) => await Attempt(() => RunTranslationAsync(null));
-    private void Pane(ContinuousPdfPane pages) => ActivateOriginal();
+    private void PaneActivated(ContinuousPdfPane pages) => ActivateOriginal();
     private void RenderFailure(string message) => status.Text = "预览加载失败：" + message;
     private void PanesSynchronized(object _, RoutedEventArgs __) { SynchronizeReaders(); UpdatePDFPaneLabels(); }
     private void WindowClosed(object _, WindowEventArgs __) { windowClosed = true; updatesPolling?.Cancel(); documentSearchCancellation?.Cancel(); readingTimer?.Stop(); assistantPanel.Dispose(); annotationsPanel.Dispose(); originalPages.Clear(); structuredReading.Clear(); backend.Dispose(); }
